@@ -24,6 +24,7 @@ namespace RendaTia
         public readonly string AppDataRoot;
         public readonly HttpClient ApiHttp;
         public readonly HttpClient BulkHttp;
+        public readonly HttpClient IptvStreamHttp;
         public readonly WinSqliteTurboManager Sqlite;
         public PersistentProfileState State { get; private set; }
         public bool IsSyncing { get; private set; } = false;
@@ -65,6 +66,8 @@ namespace RendaTia
             };
             BulkHttp = new HttpClient(bulkHandler) { Timeout = TimeSpan.FromMinutes(3) };
             BulkHttp.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", DefaultIptvUserAgent);
+            IptvStreamHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxConnectionsPerServer = 32 }) { Timeout = Timeout.InfiniteTimeSpan };
+            IptvStreamHttp.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", DefaultIptvUserAgent);
             Sqlite = new WinSqliteTurboManager(AppDataRoot, BulkHttp);
             State = LoadPersistentState();
         }
@@ -217,6 +220,8 @@ namespace RendaTia
 
         public List<string> CloudEndpoints()
         {
+            string apiOverride = Environment.GetEnvironmentVariable("LANTAVAN_API");
+            if (!string.IsNullOrWhiteSpace(apiOverride)) return new List<string> { apiOverride.Trim().TrimEnd('/') };
             var list = new List<string>();
             void add(string? u)
             {
@@ -235,6 +240,8 @@ namespace RendaTia
         private async Task ResolvePtrBootstrapAsync()
         {
             string[] dnsList = { "1.1.1.1", "8.8.8.8", "9.9.9.9", "208.67.222.222" };
+            string dnsOverride = Environment.GetEnvironmentVariable("LANTAVAN_DNS");
+            if (!string.IsNullOrWhiteSpace(dnsOverride)) dnsList = dnsOverride.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).ToArray();
             foreach (string ip in dnsList)
             {
                 var ptrs = await Task.Run(() => QueryUdpPtr(ip, "10.113.0.203.in-addr.arpa", 1100));
@@ -888,6 +895,29 @@ namespace RendaTia
                 catch { }
             }
             return null;
+        }
+
+        public async Task QueryContinueWatchingApiV3Async()
+        {
+            var pl = ActivePlaylist;
+            if (pl == null || pl.type == "DEMO") return;
+            var data = await PullCloudBackupKeyAsync(DeriveAccountProfileKey(pl));
+            if (data == null) return;
+            var ov = GetOverlay(pl.id);
+            bool changed = false;
+            foreach (var mp in data.movieWatchProgress ?? new List<CloudMovieProgress>())
+            {
+                if (string.IsNullOrEmpty(mp.streamId) || (ov.movieWatches.TryGetValue(mp.streamId, out var localMovie) && localMovie.lastWatchedAt >= mp.lastWatchedAt)) continue;
+                ov.movieWatches[mp.streamId] = mp; changed = true;
+            }
+            foreach (var ew in data.episodeWatches ?? new List<EpisodeWatchEntity>())
+            {
+                var localEpisode = ov.episodeWatches.FirstOrDefault(x => x.episodeId == ew.episodeId);
+                if (string.IsNullOrEmpty(ew.episodeId) || (localEpisode != null && localEpisode.lastWatchedAt >= ew.lastWatchedAt)) continue;
+                if (localEpisode != null) ov.episodeWatches.Remove(localEpisode);
+                ov.episodeWatches.Add(ew); changed = true;
+            }
+            if (changed) SaveState();
         }
 
         private async Task SendHeartbeatTickAsync()

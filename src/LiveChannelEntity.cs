@@ -105,6 +105,11 @@ namespace RendaTia
             get; set;
         }
 
+        public bool isAdult
+        {
+            get; set;
+        }
+
         /// <summary>
         /// Timestamp used for the recent list; 0 means never watched.
         /// </summary>

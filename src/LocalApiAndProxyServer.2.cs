@@ -115,7 +115,7 @@ namespace RendaTia
                         downloadsCount = dlCount,
                         baseUrl = BaseUrl,
                         vlcAvailable = !string.IsNullOrEmpty(FindVlcPath()),
-                        winEngine = WinNativeMediaEngine.DetectCapabilities()
+                        winEngine = WindowsEngineCapabilities.DetectCapabilities()
                     });
                     return;
 
@@ -183,7 +183,7 @@ namespace RendaTia
                     long nowSec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     string queryStreamId = !string.IsNullOrEmpty(ceEpgId) ? ceEpgId : ceStreamId;
                     var programs = _core.Sqlite.QueryChannelPrograms(pl, queryStreamId, nowSec - 21600, nowSec + 86400);
-                    bool hasCurrent = programs.Count(p => p.startSec <= nowSec && p.stopSec >= nowSec) >= 2;
+                    bool hasCurrent = programs.Count(p => p.startEpochSec <= nowSec && p.endEpochSec >= nowSec) >= 2;
                     if (!hasCurrent && !string.IsNullOrWhiteSpace(ceName))
                     {
                         var cloudPrograms = await _core.ResolveCloudChannelEpgAsync(pl, ceStreamId, ceName, ceCatName, ceEpgId);
@@ -413,7 +413,7 @@ namespace RendaTia
                         if (mv != null && !string.IsNullOrEmpty(mv.streamUrl))
                         {
                             string fileExt = string.IsNullOrEmpty(mv.containerExtension) ? "mp4" : mv.containerExtension;
-                            string fileName = SafeFileName(string.IsNullOrEmpty(mv.cleanTitle) ? mv.name : mv.cleanTitle, "Media") + "." + fileExt;
+                            string fileName = SanitizeDownloadComponent(string.IsNullOrEmpty(mv.cleanTitle) ? mv.name : mv.cleanTitle, "Media") + "." + fileExt;
                             _ = Task.Run(async () => { string movDir = Path.Combine(dlRoot, "Movies"); Directory.CreateDirectory(movDir); using (var s = await _core.IptvStreamHttp.GetStreamAsync(mv.streamUrl)) using (var f = File.Create(Path.Combine(movDir, fileName))) await s.CopyToAsync(f); });
                             downloadCount = 1;
                         }
@@ -421,9 +421,9 @@ namespace RendaTia
                     else if (dlType == "VOD_CATEGORY")
                     {
                         var catMvs = _core.Sqlite.QueryMovies(pl, ov, dlTargetId, "", "FEATURED", 40).Where(x => !x.isAdult).Take(40).ToList();
-                        string catFolder = Path.Combine(dlRoot, "Movies", SafeFileName(dlTitle, "Category"));
+                        string catFolder = Path.Combine(dlRoot, "Movies", SanitizeDownloadComponent(dlTitle, "Category"));
                         downloadCount = catMvs.Count;
-                        _ = Task.Run(async () => { Directory.CreateDirectory(catFolder); foreach (var m in catMvs) { try { using (var s = await _core.IptvStreamHttp.GetStreamAsync(m.streamUrl)) using (var f = File.Create(Path.Combine(catFolder, SafeFileName(string.IsNullOrEmpty(m.cleanTitle) ? m.name : m.cleanTitle, "Media") + "." + (string.IsNullOrEmpty(m.containerExtension) ? "mp4" : m.containerExtension)))) await s.CopyToAsync(f); } catch { } } });
+                        _ = Task.Run(async () => { Directory.CreateDirectory(catFolder); foreach (var m in catMvs) { try { using (var s = await _core.IptvStreamHttp.GetStreamAsync(m.streamUrl)) using (var f = File.Create(Path.Combine(catFolder, SanitizeDownloadComponent(string.IsNullOrEmpty(m.cleanTitle) ? m.name : m.cleanTitle, "Media") + "." + (string.IsNullOrEmpty(m.containerExtension) ? "mp4" : m.containerExtension)))) await s.CopyToAsync(f); } catch { } } });
                     }
                     else if (dlType == "SERIES" && dlDB != null)
                     {
@@ -434,16 +434,16 @@ namespace RendaTia
                             var eps = dlSeason > 0 && detail.Item3.TryGetValue(dlSeason, out var sess) ? sess : detail.Item3.Values.SelectMany(l => l).ToList();
                             eps = eps.Take(60).ToList();
                             downloadCount = eps.Count;
-                            string sFolder = Path.Combine(dlRoot, "Series", SafeFileName(string.IsNullOrEmpty(sr.cleanTitle) ? sr.name : sr.cleanTitle, "Media"));
-                            _ = Task.Run(async () => { Directory.CreateDirectory(sFolder); foreach (var e in eps) { try { string x = string.IsNullOrEmpty(e.containerExtension) ? "mp4" : e.containerExtension; using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, e.id, x))) using (var f = File.Create(Path.Combine(sFolder, SafeFileName(e.name, "Episode") + "." + x))) await s.CopyToAsync(f); } catch { } } });
+                            string sFolder = Path.Combine(dlRoot, "Series", SanitizeDownloadComponent(string.IsNullOrEmpty(sr.cleanTitle) ? sr.name : sr.cleanTitle, "Media"));
+                            _ = Task.Run(async () => { Directory.CreateDirectory(sFolder); foreach (var e in eps) { try { string x = string.IsNullOrEmpty(e.containerExtension) ? "mp4" : e.containerExtension; using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, e.id, x))) using (var f = File.Create(Path.Combine(sFolder, SanitizeDownloadComponent(e.title, "Episode") + "." + x))) await s.CopyToAsync(f); } catch { } } });
                         }
                     }
                     else if (dlType == "SERIES_CATEGORY")
                     {
                         var srs = _core.Sqlite.QuerySeries(pl, ov, dlTargetId, "", "FEATURED", 10).Where(x => !x.isAdult).Take(8).ToList();
                         downloadCount = srs.Count;
-                        string scFolder = Path.Combine(dlRoot, "Series", SafeFileName(dlTitle, "SeriesCategory"));
-                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.Item3.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SafeFileName(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SafeFileName(ep.name, "Ep") + "." + ext))) await s.CopyToAsync(f); } } });
+                        string scFolder = Path.Combine(dlRoot, "Series", SanitizeDownloadComponent(dlTitle, "SeriesCategory"));
+                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.Item3.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SanitizeDownloadComponent(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SanitizeDownloadComponent(ep.title, "Ep") + "." + ext))) await s.CopyToAsync(f); } } });
                     }
                     WriteJson(resp, new { ok = downloadCount > 0, message = downloadCount, directory = dlRoot }); return;
 
@@ -746,9 +746,9 @@ namespace RendaTia
                             }
                         }
                     }
-                    var fbroadcasts = ListStr(simd, "broadcasts");
-                    var fknownChannels = ListStr(simd, "knownChannels");
-                    var fverified = ListStr(simd, "verifiedEpgIds");
+                    var fbroadcasts = GetStringListFromPayload(simd, "broadcasts");
+                    var fknownChannels = GetStringListFromPayload(simd, "knownChannels");
+                    var fverified = GetStringListFromPayload(simd, "verifiedEpgIds");
                     var fchans = _core.Sqlite.FindChannelsForSportMatch(pl, ov, fhome, faway, fsport, fcompetition, fbroadcasts, fknownChannels, 10, fhomeFull, fawayFull, fverified, fverifiedProgram, fIsLive);
                     WriteJson(resp, new { channels = fchans }); return;
 

@@ -21,7 +21,7 @@ namespace RendaTia
             var ua = QueryParam(req, "ua");
             if (string.IsNullOrEmpty(ua)) ua = "TiviMates";
 
-            var ffmpeg = WinNativeMediaEngine.FindFfmpegPath();
+            var ffmpeg = WindowsEngineCapabilities.FindFfmpegPath();
             if (string.IsNullOrWhiteSpace(target) || string.IsNullOrEmpty(ffmpeg))
             {
                 resp.StatusCode = 404; resp.Close(); return;

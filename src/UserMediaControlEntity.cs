@@ -50,6 +50,11 @@ namespace RendaTia
         {
             get; set;
         }
+
+        public bool isDownloaded
+        {
+            get; set;
+        }
         #endregion
     }
 }

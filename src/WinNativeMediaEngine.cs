@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using System.Windows.Interop;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using RendaTia.Properties;
 using System.Diagnostics;
 using System.Web.Script.Serialization;
 using System.Drawing;
@@ -436,53 +435,6 @@ namespace RendaTia
             var b = new System.Windows.Controls.Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(14, 8, 14, 8), Cursor = System.Windows.Input.Cursors.Hand, Child = child };
             b.MouseLeftButtonUp += (_, _) => onClick?.Invoke();
             return b;
-        }
-
-        /// <summary>
-        /// Returns the first ffmpeg.exe found, or "" when none exists. Fixed locations are checked
-        /// in order, app folder first, then each PATH entry.
-        /// </summary>
-        public static string FindFfmpegPath()
-        {
-            var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            var localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string[] paths = {
-                Path.Combine(baseDir, "ffmpeg.exe"),
-                Path.Combine(localApp, @"Microsoft\WinGet\Links\ffmpeg.exe"),
-                @"C:\ffmpeg\bin\ffmpeg.exe",
-                @"C:\Program Files\ffmpeg\bin\ffmpeg.exe",
-                @"C:\ProgramData\chocolatey\bin\ffmpeg.exe"
-            };
-            foreach (var p in paths) if (File.Exists(p)) return p;
-            
-            // Check system PATH
-            try {
-                // Missing PATH becomes an empty string, so the loop just finds nothing; blank
-                // entries from doubled or trailing semicolons are skipped.
-                foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(';'))
-                {
-                    if (string.IsNullOrWhiteSpace(dir)) continue;
-                    var candidate = Path.Combine(dir.Trim(), "ffmpeg.exe");
-                    if (File.Exists(candidate)) return candidate;
-                }
-            } catch {}
-            return "";
-        }
-
-        /// <summary>
-        /// Only ffmpeg and VLC availability is probed; the other flags and the label are fixed
-        /// values.
-        /// </summary>
-        public static WindowsEngineCapabilities DetectCapabilities()
-        {
-            return new WindowsEngineCapabilities
-            {
-                d3d11WebViewHardware = true,
-                wmfNativeAvailable = true,
-                ffmpegRemuxAvailable = !string.IsNullOrEmpty(FindFfmpegPath()),
-                vlcInstalled = !string.IsNullOrEmpty(LocalApiAndProxyServer.FindVlcPath()),
-                primaryLabel = "Windows 10/11 Direct3D11 + Media Foundation"
-            };
         }
     }
 }

@@ -327,9 +327,10 @@ namespace RendaTia
             // A channel counts as locked if its category is locked in metadata or the overlay, if
             // its own or its category's name reads as adult, or if the user locked the channel
             // itself.
-            bool chLocked = (lockedCats != null && lockedCats.Contains(catId))
+            bool chAdult = (lockedCats != null && lockedCats.Contains(catId))
                 || opened.AdultLiveCatIds.Contains(catId)
-                || IsAdultText(name) || IsAdultText(catName) || (ctrl?.isLocked ?? false);
+                || IsAdultText(name) || IsAdultText(catName);
+            bool chLocked = chAdult || (ctrl?.isLocked ?? false);
 
             return new LiveChannelEntity
             {
@@ -349,6 +350,7 @@ namespace RendaTia
                 isFavorite     = overlay.favChannels.Contains(sid),
                 isPinned       = ctrl?.isPinned ?? false,
                 isLocked       = chLocked,
+                isAdult        = chAdult,
                 lastWatchedAt  = lastWatched
             };
         }

@@ -13,7 +13,7 @@ namespace RendaTia {
         private const RegexOptions PatternOptions = RegexOptions.IgnoreCase | RegexOptions.Compiled;
 
         /// <summary>
-        /// Has no IgnoreCase, so it depends on NormalizeSportTitle lowercasing the text first. It
+        /// Has no IgnoreCase, so it depends on LangNormalizeTeam lowercasing the text first. It
         /// strips one or more leading 2–4 letter tags, each followed by |, : or -. For example, "uk
         /// | en: arsenal v city" becomes "arsenal v city".
         /// </summary>
@@ -165,7 +165,7 @@ namespace RendaTia {
         /// different sources compare equal. Null, empty or whitespace-only input returns "". Input
         /// made only of tags, quality markers or punctuation also ends up as "".
         /// </summary>
-        internal static string NormalizeSportTitle(string raw) {
+        internal static string LangNormalizeTeam(string raw) {
             if (string.IsNullOrWhiteSpace(raw)) {
                 return "";
             }

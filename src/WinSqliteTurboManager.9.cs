@@ -16,7 +16,7 @@ namespace RendaTia
         /// ignores case, so "Arsenal" and "arsenal" count once. Empty or whitespace-only input
         /// returns an empty list.
         /// </summary>
-        internal static List<string> Tokenize(string raw, string fullRaw = "")
+        internal static List<string> TeamNameVariants(string raw, string fullRaw = "")
         {
             // Generic club and event words are dropped so matches hinge on distinctive names.
             var stop = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -30,7 +30,7 @@ namespace RendaTia
 
             // Words under three letters are dropped along with stop words, e.g. "Real Madrid CF"
             // yields only "madrid".
-            return _rxSportNonAlnum.Split(Normalize(combined))
+            return _rxSportNonAlnum.Split(LangNormalizeTeam(combined))
                 .Where(t => t.Length >= 3 && !stop.Contains(t))
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();

@@ -540,7 +540,7 @@ namespace RendaTia {
             return MountDbFile(key, destDb);
         }
 
-        public (int totalLive, int totalVod, int totalSeries) GetTotalCounts(PlaylistEntity pl) {
+        public (int live, int vod, int series) GetTotalCounts(PlaylistEntity pl) {
             var opened = GetOpened(pl);
             if (opened == null) return (0, 0, 0);
 
