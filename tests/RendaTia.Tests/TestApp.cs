@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Web.Script.Serialization;
+using RendaTia;
+using Xunit;
+
+// Tests set process-wide environment variables, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RendaTia.Tests
+{
+    /// <summary>
+    /// The program joined as its window joins it (core, server, Start, InitializeAsync), on a data
+    /// folder of its own, with the cloud and DNS settings pointed at this machine.
+    /// </summary>
+    public sealed class TestApp : IDisposable
+    {
+        public readonly string DataDir;
+        public readonly CloudAndIptvManager Core;
+        public readonly LocalApiAndProxyServer Server;
+        public readonly HttpClient Http = new HttpClient();
+
+        public TestApp(string cloudUrl = "http://127.0.0.1:9", string dataDir = null)
+        {
+            DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "rendatia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(DataDir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
+            Environment.SetEnvironmentVariable("HOME", DataDir);
+            Environment.SetEnvironmentVariable("LANTAVAN_DNS", "127.0.0.1");
+            Environment.SetEnvironmentVariable("LANTAVAN_API", cloudUrl);
+            Core = new CloudAndIptvManager();
+            Server = new LocalApiAndProxyServer(Core);
+            Server.Start();
+            Core.InitializeAsync().Wait();
+        }
+
+        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+
+        public Dictionary<string, object> Get(string pathAndQuery) =>
+            (Dictionary<string, object>)Json.DeserializeObject(Http.GetStringAsync(Server.BaseUrl + pathAndQuery).Result);
+
+        public Dictionary<string, object> Post(string path, object body)
+        {
+            var content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
+            var resp = Http.PostAsync(Server.BaseUrl + path, content).Result;
+            return (Dictionary<string, object>)Json.DeserializeObject(resp.Content.ReadAsStringAsync().Result);
+        }
+
+        /// <summary>Builds a catalog for a playlist the way a sync does, then makes it the active one.</summary>
+        public PlaylistEntity AddPlaylist(PlaylistEntity pl, List<MediaCategoryEntity> cats, List<LiveChannelEntity> live,
+            List<VodMovieEntity> movies, List<SeriesEntity> series, List<EpgProgramEntity> epg)
+        {
+            Core.Sqlite.BuildLocalSqliteCatalog(WinSqliteTurboManager.DbKeyForPlaylist(pl), cats, live, movies, series, epg);
+            Core.State.playlists.Add(pl);
+            Core.State.activePlaylistId = pl.id;
+            Core.SaveState();
+            return pl;
+        }
+
+        public static object[] Arr(object o) => (object[])o;
+        public static Dictionary<string, object> Obj(object o) => (Dictionary<string, object>)o;
+        public static List<string> Field(object list, string key) => Arr(list).Select(x => Convert.ToString(Obj(x)[key])).ToList();
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            Http.Dispose();
+        }
+    }
+}
