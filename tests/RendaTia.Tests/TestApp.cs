@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 using RendaTia;
 using Xunit;
@@ -29,7 +30,6 @@ namespace RendaTia.Tests
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "rendatia-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataDir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataDir);
-            Environment.SetEnvironmentVariable("HOME", DataDir);
             Environment.SetEnvironmentVariable("LANTAVAN_DNS", "127.0.0.1");
             Environment.SetEnvironmentVariable("LANTAVAN_API", cloudUrl);
             Core = new CloudAndIptvManager();
@@ -59,6 +59,34 @@ namespace RendaTia.Tests
             Core.State.activePlaylistId = pl.id;
             Core.SaveState();
             return pl;
+        }
+
+        /// <summary>Pairs a line through the cloud stub's phone side and waits for its first sync to end.</summary>
+        public Dictionary<string, object> Pair(Stubs stubs, Dictionary<string, object> line)
+        {
+            // The start opens a pairing session of its own when there is no playlist; later ones are asked for.
+            string code = "";
+            if (Core.State.playlists.Count > 0) code = (string)Get("/api/pair/refresh")["code"];
+            else Until(() => (code = (string)Obj(Get("/api/state")["pairing"])["code"]) != "", "pairing code");
+            stubs.Post("/pair/submit?code=" + Uri.EscapeDataString(code), line);
+            Dictionary<string, object> active = null;
+            Until(() =>
+            {
+                var state = Get("/api/state");
+                active = state["activePlaylist"] as Dictionary<string, object>;
+                return active != null && (string)active["name"] == (string)line["name"] && !(bool)state["isSyncing"] && Convert.ToInt64(active["lastSyncedAt"]) > 0;
+            }, "pairing " + line["name"]);
+            return active;
+        }
+
+        public static void Until(Func<bool> done, string what, int seconds = 60)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException(what);
+                Thread.Sleep(200);
+            }
         }
 
         public static object[] Arr(object o) => (object[])o;
