@@ -130,7 +130,7 @@ function drawStatus() {
         el('button', { onclick: act('delete', pl) }, 'Delete')));
   })) : el('p', { class: 'muted' }, 'No playlists yet.'));
   const pr = s.pairing;
-  $('#stPair').replaceChildren(!pr ? '' : pr.isLoading ? el('p', {}, 'Creating a pairing code…') : !pr.code ? el('p', { class: 'err' }, 'No pairing code could be created.') :
+  $('#stPair').replaceChildren(!pr ? '' : pr.isLoading ? el('p', {}, 'Creating a pairing code…') : !pr.code ? (pr.pairUrl ? el('p', { class: 'err' }, 'No pairing code could be created.') : '') :
     el('div', {}, el('p', {}, 'Pairing code: ', el('b', {}, pr.code), ` (${pr.status})`),
       el('p', {}, 'Open ', el('b', {}, pr.pairUrl), ' on another device. ', btn('Open here', () => api('/api/open-browser', { url: pr.pairUrl }))),
       pr.challengeNumbers && pr.challengeNumbers.length ? el('p', {}, 'Confirm these numbers: ', el('b', {}, pr.challengeNumbers.join('  '))) : null));
@@ -150,7 +150,7 @@ function card(type, it, extra) {
   let bar = null;
   if (pr > 0) { const i = el('i'); i.style.width = (pr * 100).toFixed(1) + '%'; bar = el('div', { class: 'prog' }, i); }
   return el('div', { class: type === 'LIVE_CHANNEL' ? 'card logo' : 'card', title: name, onclick: run(() => openItem(type, it)) },
-    img ? el('img', { src: img, loading: 'lazy', alt: '', onerror: hideImg }) : el('div', { class: 'noimg' }, name),
+    img ? el('img', { src: img, loading: 'lazy', alt: '', onerror: function () { this.replaceWith(el('div', { class: 'noimg' }, name)); } }) : el('div', { class: 'noimg' }, name),
     bar, el('div', { class: 'ct' }, flags(it) + name), menuBtn(type, it, extra));
 }
 const cardsEl = (type, items, extra, cls) => items && items.length ? el('div', { class: cls || 'cards' }, items.map(x => card(type, x, extra))) : empty('Nothing here.');
@@ -240,7 +240,7 @@ function homeRow([key, title, type, reasonKey], d) {
   if (type === 'PLATFORM') return el('div', {}, el('h3', {}, title), platCards(items, 'strip'));
   if (type === 'CONTROL') return el('div', {}, el('h3', {}, title, ' ', btn('Unhide all', () => control({ op: 'unhide_all' }))),
     items.map(c => el('span', { class: 'hid' }, `${c.targetType} ${c.targetId}`, btn('Unhide', () => control({ op: 'hide', targetType: c.targetType, targetId: c.targetId })))));
-  return row((reasonKey && d[reasonKey]) || title, type, items, { cw: key === 'continueMovies' || key === 'episodeResumeRows' });
+  return row(reasonKey && d[reasonKey] ? `${title} · ${d[reasonKey]}` : title, type, items, { cw: key === 'continueMovies' || key === 'episodeResumeRows' });
 }
 
 async function viewHome() {
@@ -315,18 +315,19 @@ async function catchup(ch, p) {
   play({ kind: 'catchup', url: d.url, ua: ch.userAgent, ref: ch.referrer, title: ch.name, sub: `${hm(p.startEpochSec)} ${p.title}` });
 }
 
-function progInfo(ch, p) {
+function progInfo(ch, p, closeGuide) {
   const now = Date.now() / 1000;
+  const done = () => { close(); if (closeGuide) closeGuide(); };
   const close = modal(`${hm(p.startEpochSec)}–${hm(p.endEpochSec)} ${p.title}`, [el('p', { dir: 'auto' }, p.description || ''), el('div', { class: 'acts' },
-    p.startEpochSec <= now && p.endEpochSec > now ? btn('Watch live', () => { close(); return openItem('LIVE_CHANNEL', ch); }) : null,
-    canCatchup(ch, p, now) ? btn('Watch catch-up', () => { close(); return catchup(ch, p); }) : null)]);
+    p.startEpochSec <= now && p.endEpochSec > now ? btn('Watch live', () => { done(); return openItem('LIVE_CHANNEL', ch); }) : null,
+    canCatchup(ch, p, now) ? btn('Watch catch-up', () => { done(); return catchup(ch, p); }) : null)]);
 }
 
 async function channelGuide(ch) {
   const d = await api('/api/channel-epg' + qs({ streamId: ch.streamId, epgId: ch.epgChannelId, name: ch.name, catName: ch.categoryName }));
   const now = Date.now() / 1000;
   const rows = (d.programs || []).map(p => el('div', { class: p.startEpochSec <= now && p.endEpochSec > now ? 'prg now' : 'prg' },
-    el('div', { onclick: run(() => progInfo(ch, p)) }, el('span', { class: 'muted' }, `${date(p.startEpochSec)} ${hm(p.startEpochSec)}–${hm(p.endEpochSec)}  `), el('b', {}, p.title),
+    el('div', { onclick: run(() => progInfo(ch, p, close)) }, el('span', { class: 'muted' }, `${date(p.startEpochSec)} ${hm(p.startEpochSec)}–${hm(p.endEpochSec)}  `), el('b', {}, p.title),
       p.description ? el('div', { class: 'muted small', dir: 'auto' }, p.description) : null),
     canCatchup(ch, p, now) ? btn('Catch-up', () => { close(); return catchup(ch, p); }) : null));
   const close = modal('Guide: ' + ch.name, [btn('Watch live', () => { close(); return openItem('LIVE_CHANNEL', ch); }), rows.length ? rows : empty('No guide data.')]);
