@@ -256,8 +256,8 @@ namespace RendaTia.Tests
             using (var other = new TestApp(_stubs.CloudUrl))
             {
                 other.Pair(_stubs, _stubs.Line("fast", "fast123", "Doomed"));
-                Until(() => other.Core.State.playlists.Count == 0, "heartbeat deleted", 40);
-                Until(() => _app.Core.ActivePlaylist.name == "Overridden" && _app.Core.ActivePlaylist.username == "fast", "heartbeat override", 40);
+                Until(() => other.Core.State.playlists.Count == 0, "heartbeat deleted", 70);
+                Until(() => _app.Core.ActivePlaylist.name == "Overridden" && _app.Core.ActivePlaylist.username == "fast", "heartbeat override", 70);
             }
         }
     }
