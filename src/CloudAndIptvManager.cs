@@ -41,7 +41,7 @@ namespace RendaTia
         private readonly HashSet<string> _ackedPairCmds = new HashSet<string>(StringComparer.Ordinal);
         private long _revBacking = 1L;
         public void BumpRevision() { System.Threading.Interlocked.Increment(ref UnsafeRevisionRef()); }
-        private ref long UnsafeRevisionRef() { StateRevision = System.Threading.Interlocked.Increment(ref _revBacking); return ref _revBacking; }
+        private ref long UnsafeRevisionRef() { StateRevision = Math.Max(StateRevision + 1, System.Threading.Interlocked.Increment(ref _revBacking)); return ref _revBacking; }
 
         private readonly ConcurrentDictionary<string, (long exp, List<EpgProgramEntity> rows)> _cloudEpgCache = new ConcurrentDictionary<string, (long, List<EpgProgramEntity>)>(StringComparer.OrdinalIgnoreCase);
         public CloudAndIptvManager()
@@ -182,7 +182,7 @@ namespace RendaTia
                     File.Move(temp, file);
                     StateRevision++;
                 }
-                catch { }
+                catch (Exception ex) { Console.Error.WriteLine("[LantaVan] profile save failed: " + ex.Message); }
             }
         }
 
@@ -202,7 +202,8 @@ namespace RendaTia
                     State.activePlaylistId = active.id;
                     if (Sqlite.GetOpened(active) == null)
                     {
-                        await SyncPlaylistAsync(active.id, false, null);
+                        try { await SyncPlaylistAsync(active.id, false, null); }
+                        catch (Exception ex) { Console.Error.WriteLine("[LantaVan] start-up sync failed: " + ex.Message); }
                     }
                     else
                     {
@@ -275,7 +276,7 @@ namespace RendaTia
                 udp.Send(query, query.Length, new IPEndPoint(IPAddress.Parse(dnsIp), 53));
                 var recv = new IPEndPoint(IPAddress.Any, 0);
                 byte[] resp = udp.Receive(ref recv);
-                ParseDnsPacket(resp, results);
+                if (recv.Address.Equals(IPAddress.Parse(dnsIp)) && resp.Length >= 2 && resp[0] == (byte)(id >> 8) && resp[1] == (byte)(id & 0xFF)) ParseDnsPacket(resp, results);
             }
             catch { /* ignore UDP fail */ }
             return results;
@@ -599,7 +600,8 @@ namespace RendaTia
             string name = Str(p, "name", "playlistName");
             string typeRaw = Str(p, "type").ToUpperInvariant();
             string sc = Str(p, "serverCode", "server_code").ToUpperInvariant();
-            string su = NormalizeProviderUrl(Str(p, "serverUrl", "server_url"));
+            string suRaw = Str(p, "serverUrl", "server_url").Trim();
+            string su = NormalizeProviderUrl(suRaw);
             string m3u = NormalizeProviderUrl(Str(p, "m3uUrl", "m3u_url"), false);
             string epg = NormalizeProviderUrl(Str(p, "epgUrl", "epg_url"), false);
             string mac = Str(p, "macAddress", "mac_address").ToUpperInvariant();
@@ -613,9 +615,9 @@ namespace RendaTia
                 else allowedPfx = Convert.ToString(pfxObj) ?? "";
             }
 
-            if (string.IsNullOrEmpty(sc) && !string.IsNullOrEmpty(su) && !su.Contains(".") && su.Length <= 12)
+            if (string.IsNullOrEmpty(sc) && !string.IsNullOrEmpty(suRaw) && !suRaw.Contains(".") && suRaw.Length <= 12)
             {
-                sc = Regex.Replace(su, @"^https?://", "", RegexOptions.IgnoreCase).Trim('/').ToUpperInvariant();
+                sc = Regex.Replace(suRaw, @"^https?://", "", RegexOptions.IgnoreCase).Trim('/').ToUpperInvariant();
                 su = "";
             }
 
@@ -819,23 +821,26 @@ namespace RendaTia
         {
             if (data == null) return;
             var ov = GetOverlay(playlistId);
-            if (data.favoriteChannelIds != null) foreach (var id in data.favoriteChannelIds) ov.favChannels.Add(id);
-            if (data.favoriteMovieIds != null) foreach (var id in data.favoriteMovieIds) ov.favMovies.Add(id);
-            if (data.favoriteSeriesIds != null) foreach (var id in data.favoriteSeriesIds) ov.favSeries.Add(id);
-            if (data.recentChannelStreamIds != null)
+            lock (_saveLock)
             {
-                long baseTs = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                for (int i = 0; i < data.recentChannelStreamIds.Count; i++) ov.recentChannels[data.recentChannelStreamIds[i]] = baseTs - i;
+                if (data.favoriteChannelIds != null) foreach (var id in data.favoriteChannelIds) ov.favChannels.Add(id);
+                if (data.favoriteMovieIds != null) foreach (var id in data.favoriteMovieIds) ov.favMovies.Add(id);
+                if (data.favoriteSeriesIds != null) foreach (var id in data.favoriteSeriesIds) ov.favSeries.Add(id);
+                if (data.recentChannelStreamIds != null)
+                {
+                    long baseTs = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    for (int i = 0; i < data.recentChannelStreamIds.Count; i++) ov.recentChannels[data.recentChannelStreamIds[i]] = baseTs - i;
+                }
+                if (data.movieWatchProgress != null)
+                {
+                    foreach (var mp in data.movieWatchProgress) if (!string.IsNullOrEmpty(mp.streamId)) ov.movieWatches[mp.streamId] = mp;
+                }
+                if (data.episodeWatches != null && data.episodeWatches.Count > 0) ov.episodeWatches = data.episodeWatches;
+                if (data.mediaControls != null && data.mediaControls.Count > 0) ov.mediaControls = data.mediaControls;
+                if (!string.IsNullOrEmpty(data.parentalPin) && data.parentalPin.Length == 4 && State.settings.parentalPin == "0000") State.settings.parentalPin = data.parentalPin;
+                if (!string.IsNullOrEmpty(data.defaultSubtitleLanguage) && State.settings.defaultSubtitleLanguage == "auto") State.settings.defaultSubtitleLanguage = data.defaultSubtitleLanguage;
+                if (!string.IsNullOrEmpty(data.defaultAudioLanguage) && State.settings.defaultAudioLanguage == "auto") State.settings.defaultAudioLanguage = data.defaultAudioLanguage;
             }
-            if (data.movieWatchProgress != null)
-            {
-                foreach (var mp in data.movieWatchProgress) if (!string.IsNullOrEmpty(mp.streamId)) ov.movieWatches[mp.streamId] = mp;
-            }
-            if (data.episodeWatches != null && data.episodeWatches.Count > 0) ov.episodeWatches = data.episodeWatches;
-            if (data.mediaControls != null && data.mediaControls.Count > 0) ov.mediaControls = data.mediaControls;
-            if (!string.IsNullOrEmpty(data.parentalPin) && data.parentalPin.Length == 4 && State.settings.parentalPin == "0000") State.settings.parentalPin = data.parentalPin;
-            if (!string.IsNullOrEmpty(data.defaultSubtitleLanguage) && State.settings.defaultSubtitleLanguage == "auto") State.settings.defaultSubtitleLanguage = data.defaultSubtitleLanguage;
-            if (!string.IsNullOrEmpty(data.defaultAudioLanguage) && State.settings.defaultAudioLanguage == "auto") State.settings.defaultAudioLanguage = data.defaultAudioLanguage;
         }
 
         public async Task HydrateCloudProfileAsync(PlaylistEntity? pl)
@@ -1259,11 +1264,14 @@ namespace RendaTia
         {
             string bs = NormalizeProviderUrl(pl.serverUrl).TrimEnd('/');
             string api = bs + "/player_api.php?username=" + Uri.EscapeDataString(pl.username) + "&password=" + Uri.EscapeDataString(pl.password);
+            bool reached = false;
             async Task<string> ld(string sfx)
             {
                 try
                 {
-                    return await ApiHttp.GetStringAsync(api + sfx);
+                    string body = await ApiHttp.GetStringAsync(api + sfx);
+                    reached = true;
+                    return body;
                 }
                 catch
                 {
@@ -1278,6 +1286,7 @@ namespace RendaTia
             var tV = ld("&action=get_vod_streams");
             var tS = ld("&action=get_series");
             await Task.WhenAll(tLC, tVC, tSC, tL, tV, tS);
+            if (!reached) throw new InvalidOperationException("Provider did not answer: " + bs);
             var js = NewJson();
             var cats = new List<MediaCategoryEntity>();
             var lives = new List<LiveChannelEntity>();
@@ -1414,8 +1423,8 @@ namespace RendaTia
                         if (string.IsNullOrEmpty(curGroup)) curGroup = "General";
                         curLogo = Regex.Match(l, @"tvg-logo=""([^""]*)""", RegexOptions.IgnoreCase).Groups[1].Value;
                         curEpg = Regex.Match(l, @"tvg-id=""([^""]*)""", RegexOptions.IgnoreCase).Groups[1].Value;
-                        int comma = l.LastIndexOf(',');
-                        curName = comma >= 0 ? l.Substring(comma + 1).Trim() : "Stream";
+                        var head = Regex.Match(l, @"^#EXTINF(?:[^,""]|""[^""]*"")*,", RegexOptions.IgnoreCase);
+                        curName = head.Success ? l.Substring(head.Length).Trim() : "Stream";
                     }
                     else if (!l.StartsWith("#"))
                     {
@@ -1497,7 +1506,7 @@ namespace RendaTia
                     string r = await ApiHttp.GetStringAsync(url);
                     if (NewJson().DeserializeObject(r) is Dictionary<string, object> d && Int(Str(d, "tmdbId", "id"), 0) > 0)
                     {
-                        ApplyTmdbDictToMovie(movie, d); ov.enrichedMovies[movie.streamId] = movie; SaveState(); break;
+                        ApplyTmdbDictToMovie(movie, d); lock (_saveLock) ov.enrichedMovies[movie.streamId] = movie; SaveState(); break;
                     }
                 }
                 catch { }
@@ -1522,7 +1531,7 @@ namespace RendaTia
                         {
                             string url = $"{base_}/api/v2/tmdb/enrich?media_type=tv&title={Uri.EscapeDataString(series.cleanTitle)}&year={Uri.EscapeDataString(series.year ?? "")}&tmdb_id={series.tmdbId ?? 0}";
                             string r = await ApiHttp.GetStringAsync(url);
-                            if (NewJson().DeserializeObject(r) is Dictionary<string, object> d && Int(Str(d, "tmdbId", "id"), 0) > 0) { ApplyTmdbDictToSeries(series, d); ov.enrichedSeries[series.seriesId] = series; SaveState(); break; }
+                            if (NewJson().DeserializeObject(r) is Dictionary<string, object> d && Int(Str(d, "tmdbId", "id"), 0) > 0) { ApplyTmdbDictToSeries(series, d); lock (_saveLock) ov.enrichedSeries[series.seriesId] = series; SaveState(); break; }
                         }
                         catch { }
                     }
@@ -1609,10 +1618,10 @@ namespace RendaTia
                 string s = (name + " " + cat + " " + genres).ToLowerInvariant();
                 if (subPref == "AR")
                 {
-                    if (s.Contains("ar") || s.Contains("مترجم") || s.Contains("عرب") || s.Contains("netflix") || s.Contains("4k"))
+                    if (Regex.IsMatch(s, @"\bar\b") || s.Contains("مترجم") || s.Contains("عرب") || s.Contains("netflix") || s.Contains("4k"))
                         score += 4.5;
                 }
-                else if (s.Contains(subPref.ToLowerInvariant()))
+                else if (Regex.IsMatch(s, @"\b" + Regex.Escape(subPref.ToLowerInvariant()) + @"\b"))
                 {
                     score += 3.5;
                 }

@@ -54,6 +54,12 @@ namespace RendaTia.Tests
             var movie = Arr(_app.Get("/api/movies?catId=10")["movies"]).Select(Obj).First();
             Assert.Equal(_stubs.ProviderUrl + "/movie/demo/demo123/1001.mp4", movie["streamUrl"]);
             Assert.Equal(7, active["vodCount"]);
+
+            // A provider that does not answer fails the sync and leaves the catalog as it was.
+            _app.Core.ActivePlaylist.serverUrl = "http://127.0.0.1:9";
+            var sync = _app.Http.PostAsync(_app.Server.BaseUrl + "/api/playlist/action", new StringContent("{\"action\":\"sync\"}")).Result;
+            Assert.Equal(HttpStatusCode.InternalServerError, sync.StatusCode);
+            Assert.Contains("101", Field(_app.Get("/api/live")["channels"], "streamId"));
         }
 
         [Fact]
@@ -73,6 +79,10 @@ namespace RendaTia.Tests
             _app.Pair(_stubs, new Dictionary<string, object> { ["name"] = "Code line", ["serverCode"] = "DEMO1", ["username"] = "demo", ["password"] = "demo123" });
             Assert.Equal("sc_demo1", _app.Core.Sqlite.GetOpened(_app.Core.ActivePlaylist).Key);
             Assert.Equal(new[] { "netflix", "bein" }, Field(_app.Get("/api/media-platforms")["platforms"], "platformId"));
+
+            // A server code typed into the server URL field is taken as the code.
+            _app.Pair(_stubs, new Dictionary<string, object> { ["name"] = "Code as URL", ["serverUrl"] = "DEMO1", ["username"] = "demo", ["password"] = "demo123" });
+            Assert.Equal("sc_demo1", _app.Core.Sqlite.GetOpened(_app.Core.ActivePlaylist).Key);
 
             _app.Pair(_stubs, new Dictionary<string, object> { ["name"] = "Fast line", ["serverCode"] = "FAST1", ["username"] = "fast", ["password"] = "fast123" });
             Assert.Equal("sc_fast1", _app.Core.Sqlite.GetOpened(_app.Core.ActivePlaylist).Key);
@@ -251,12 +261,20 @@ namespace RendaTia.Tests
             _stubs.Post("/stub/heartbeat", new { syncKey = AccountKey("fast", "fast123"), status = "deleted" });
             _stubs.Post("/stub/heartbeat", new { syncKey = AccountKey("demo", "demo123"), status = "override",
                 @override = new { type = "xtream", name = "Overridden", serverUrl = _stubs.ProviderUrl, username = "fast", password = "fast123" } });
+            // A line whose first sync fails at start still gets its heartbeat.
+            var broken = new PlaylistEntity { id = 5, name = "Broken M3U", type = "M3U", m3uUrl = "http://127.0.0.1:9/list.m3u" };
+            _stubs.Post("/stub/heartbeat", new { syncKey = CloudAndIptvManager.DeriveAccountProfileKey(broken), status = "deleted" });
+            string brokenDir = Path.Combine(Path.GetTempPath(), "rendatia-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(brokenDir, "LantaVan"));
+            File.WriteAllText(Path.Combine(brokenDir, "LantaVan", "profile_v2.json"), Json.Serialize(new { playlists = new[] { broken }, activePlaylistId = 5 }));
             _app.Pair(_stubs, _stubs.Line());
             using (var other = new TestApp(_stubs.CloudUrl))
+            using (var restarted = new TestApp(_stubs.CloudUrl, brokenDir))
             {
                 other.Pair(_stubs, _stubs.Line("fast", "fast123", "Doomed"));
                 Until(() => other.Core.State.playlists.Count == 0, "heartbeat deleted", 70);
                 Until(() => _app.Core.ActivePlaylist.name == "Overridden" && _app.Core.ActivePlaylist.username == "fast", "heartbeat override", 70);
+                Until(() => restarted.Core.State.playlists.Count == 0, "heartbeat after a failed start-up sync", 70);
             }
         }
     }
