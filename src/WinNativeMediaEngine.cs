@@ -180,6 +180,7 @@ namespace RendaTia
                 Child = _playBtnIcon
             };
             playBtn.MouseLeftButtonUp += (_, _) => TogglePlayPause();
+            playBtn.MouseLeftButtonDown += (_, e) => e.Handled = true;
             leftControls.Children.Add(playBtn);
 
             var seekFwd = CreateCircleBtn("⟳", bgDark, borderCyan, textWhite, () => SeekRelative(10));
@@ -219,6 +220,8 @@ namespace RendaTia
             // End of an on-demand file closes the player the same way as pressing back, raising
             // ClosedByUser.
             _media.MediaEnded += (_, _) => { StopAndNotify(); };
+            // A stream that cannot be opened or decoded closes the player the same way.
+            _media.MediaFailed += (_, _) => { StopAndNotify(); };
 
             _root.MouseMove += (_, _) => PokeOsd();
             // A double click toggles fullscreen without also poking the overlay; single clicks
@@ -422,6 +425,9 @@ namespace RendaTia
             var b = new System.Windows.Controls.Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(21), Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
             b.Child = new System.Windows.Controls.TextBlock { Text = txt, Foreground = fg, FontSize = 16, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             b.MouseLeftButtonUp += (_, _) => onClick?.Invoke();
+            // Presses end at the button, so a quick second click never reaches the root's
+            // double-click fullscreen toggle.
+            b.MouseLeftButtonDown += (_, e) => e.Handled = true;
             return b;
         }
 
@@ -434,6 +440,7 @@ namespace RendaTia
         {
             var b = new System.Windows.Controls.Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(14, 8, 14, 8), Cursor = System.Windows.Input.Cursors.Hand, Child = child };
             b.MouseLeftButtonUp += (_, _) => onClick?.Invoke();
+            b.MouseLeftButtonDown += (_, e) => e.Handled = true;
             return b;
         }
     }
