@@ -18,9 +18,10 @@ namespace RendaTia
 
             HashSet<string> allowed  = opened.AllowedCategoryIds(kind, pl.allowedPrefixes);
             // Controls are keyed as targetType_targetId, ignoring case, so lookups must build the
-            // same shape, as line 44 does. Two controls with the same key make ToDictionary throw.
+            // same shape, as line 44 does. Only the first control per key is kept.
             var posDict = overlay?.mediaControls?
-                .ToDictionary(c => c.targetType + "_" + c.targetId, c => c, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(c => c.targetType + "_" + c.targetId, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase)
                 ?? new Dictionary<string, UserMediaControlEntity>();
 
             string ctype = kind == "VOD" ? "VOD_CATEGORY" : kind == "SERIES" ? "SERIES_CATEGORY" : "LIVE_CATEGORY";

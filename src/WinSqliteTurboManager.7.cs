@@ -183,7 +183,7 @@ public partial class WinSqliteTurboManager
                 // ItemCount instead of a query. These counts don't subtract hidden items.
                 r.movieGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.movieCount });
                 foreach (var g in movieCats.GroupBy(l => l.GenreName, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.ItemCount)))
-                    if (g.Key != "Featured Movies" || movieCats.Count > 1)
+                    if (g.Key != "Featured Movies" || movieCats.Select(l => l.GenreName).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
                         r.movieGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
             }
 
@@ -241,7 +241,7 @@ public partial class WinSqliteTurboManager
             {
                 r.seriesGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.seriesCount });
                 foreach (var g in seriesCats.GroupBy(l => l.GenreName, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.ItemCount)))
-                    if (g.Key != "Featured Series" || seriesCats.Count > 1)
+                    if (g.Key != "Featured Series" || seriesCats.Select(l => l.GenreName).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
                         r.seriesGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
             }
 

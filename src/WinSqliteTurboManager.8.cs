@@ -14,10 +14,11 @@ namespace RendaTia {
 
         /// <summary>
         /// Has no IgnoreCase, so it depends on LangNormalizeTeam lowercasing the text first. It
-        /// strips one or more leading 2–4 letter tags, each followed by |, : or -. For example, "uk
-        /// | en: arsenal v city" becomes "arsenal v city".
+        /// strips one or more leading 2–4 letter tags, each followed by | or :. For example, "uk
+        /// | en: arsenal v city" becomes "arsenal v city". A dash is left alone, since it also
+        /// joins the two teams of a fixture, as in "psg - lyon".
         /// </summary>
-        private static readonly Regex _rxSportPrefix = new Regex(@"^(?:[a-z]{2,4}\s*[|:\-]\s*)+", RegexOptions.Compiled);
+        private static readonly Regex _rxSportPrefix = new Regex(@"^(?:[a-z]{2,4}\s*[|:]\s*)+", RegexOptions.Compiled);
         /// <summary>
         /// Quality tags are replaced with a space rather than removed, so the words on either side
         /// never merge. \b keeps tags inside longer words intact, such as "sd" in "tuesday".

@@ -322,7 +322,7 @@ namespace RendaTia {
             } catch { }
 
             // Parallel ranges are used only when the server advertised byte ranges and the file is
-            // over 2 MB. Otherwise, or when any part fails, control falls through to the
+            // over 2 MB. Otherwise, or when any part fails or throws, control falls through to the
             // single-stream download below.
             if (acceptsRanges && totalLen > 2 * 1024 * 1024) {
                 int parts = 8;
@@ -341,34 +341,36 @@ namespace RendaTia {
                     partFiles[idx] = outFile + ".p" + idx;
 
                     tasks[idx] = Task.Run(async () => {
-                        using (var req = new HttpRequestMessage(HttpMethod.Get, url)) {
-                            req.Headers.TryAddWithoutValidation("User-Agent", "TiviMates");
-                            req.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
-                            req.Headers.Range = new RangeHeaderValue(start, end);
-                            using (var resp = await _bulkHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead)) {
-                                // A server that ignores Range answers 200 with the whole body.
-                                // Requiring 206 keeps such a part from being merged as if it were
-                                // one slice.
-                                if (resp.StatusCode != HttpStatusCode.PartialContent) return false;
-                                using (var ns = await resp.Content.ReadAsStreamAsync())
-                                using (var fs = File.Create(partFiles[idx])) {
-                                    var buf = new byte[131072];
-                                    int r;
-                                    while ((r = await ns.ReadAsync(buf, 0, buf.Length)) > 0) {
-                                        await fs.WriteAsync(buf, 0, r);
-                                        // All parts add to one counter, so the Interlocked add is
-                                        // needed to keep the sum exact across the parallel tasks.
-                                        long cSum = Interlocked.Add(ref completedBytes, r);
-                                        int pct = (int)(cSum * 100 / totalLen);
-                                        // Progress is reported only when the whole percentage is a
-                                        // multiple of 12. Several reads can land on the same
-                                        // value, and some percentages are never reported.
-                                        if (pct % 12 == 0) onProgress?.Invoke($"Turbo Sync: {pct}%");
+                        try {
+                            using (var req = new HttpRequestMessage(HttpMethod.Get, url)) {
+                                req.Headers.TryAddWithoutValidation("User-Agent", "TiviMates");
+                                req.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
+                                req.Headers.Range = new RangeHeaderValue(start, end);
+                                using (var resp = await _bulkHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead)) {
+                                    // A server that ignores Range answers 200 with the whole body.
+                                    // Requiring 206 keeps such a part from being merged as if it were
+                                    // one slice.
+                                    if (resp.StatusCode != HttpStatusCode.PartialContent) return false;
+                                    using (var ns = await resp.Content.ReadAsStreamAsync())
+                                    using (var fs = File.Create(partFiles[idx])) {
+                                        var buf = new byte[131072];
+                                        int r;
+                                        while ((r = await ns.ReadAsync(buf, 0, buf.Length)) > 0) {
+                                            await fs.WriteAsync(buf, 0, r);
+                                            // All parts add to one counter, so the Interlocked add is
+                                            // needed to keep the sum exact across the parallel tasks.
+                                            long cSum = Interlocked.Add(ref completedBytes, r);
+                                            int pct = (int)(cSum * 100 / totalLen);
+                                            // Progress is reported only when the whole percentage is a
+                                            // multiple of 12. Several reads can land on the same
+                                            // value, and some percentages are never reported.
+                                            if (pct % 12 == 0) onProgress?.Invoke($"Turbo Sync: {pct}%");
+                                        }
                                     }
                                 }
                             }
-                        }
-                        return true;
+                            return true;
+                        } catch { return false; }
                     });
                 }
 
@@ -431,10 +433,14 @@ namespace RendaTia {
                     BEGIN TRANSACTION;
                 ");
 
-                // The meta row only records schema version 3 and the build time. No epg_count row
-                // is written, so EpgCount stays 0 when this file is mounted.
+                // The meta rows record schema version 3, the build time and the programme count,
+                // which MountDbFile reads back as EpgCount.
                 long builtAt = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 NativeSqlite.Exec(wdb, $"INSERT INTO meta VALUES ('schema_version','3'),('built_at','{builtAt}');");
+                var metaStmt = NativeSqlite.Prepare(wdb, "INSERT INTO meta VALUES ('epg_count',?)");
+                NativeSqlite.sqlite3_bind_int64(metaStmt, 1, epg.Count);
+                NativeSqlite.sqlite3_step(metaStmt);
+                NativeSqlite.sqlite3_finalize(metaStmt);
 
                 var catStmt = NativeSqlite.Prepare(wdb, "INSERT INTO categories VALUES (?,?,?,?,?,?,?)");
                 foreach (var c in categories) {

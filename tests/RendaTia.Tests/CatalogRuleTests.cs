@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using static RendaTia.Tests.TestApp;
 
@@ -31,7 +36,8 @@ namespace RendaTia.Tests
                 new LiveChannelEntity { streamId = "l5", num = 2, name = "AR Relay", categoryId = "c1", streamUrl = "hls/{U}/{P}/l5.m3u8" },
                 new LiveChannelEntity { streamId = "l2", num = 3, name = "Real Madrid Barcelona PPV", categoryId = "c2" },
                 new LiveChannelEntity { streamId = "l3", num = 4, name = "Sports Arena", categoryId = "c2", epgChannelId = "arena" },
-                new LiveChannelEntity { streamId = "l4", num = 5, name = "Late Show", categoryId = "c3" }
+                new LiveChannelEntity { streamId = "l4", num = 5, name = "Late Show", categoryId = "c3" },
+                new LiveChannelEntity { streamId = "l6", num = 6, name = "PSG - Lyon", categoryId = "c2" }
             };
             var movies = new List<VodMovieEntity>
             {
@@ -84,6 +90,9 @@ namespace RendaTia.Tests
             _app.Post("/api/control", new { op = "hide", targetType = "LIVE_CHANNEL", targetId = "l5" });
             Assert.DoesNotContain("c2", Field(_app.Get("/api/live")["categories"], "categoryId"));
             Assert.Equal(new[] { "l1" }, Field(_app.Get("/api/live?catId=c1")["channels"], "streamId"));
+            // A second control for the same category, in other letter case, keeps the list loading.
+            _app.Post("/api/control", new { op = "pin", targetType = "live_category", targetId = "c2" });
+            Assert.Equal(new[] { "c1", "c3" }, Field(_app.Get("/api/live")["categories"], "categoryId"));
         }
 
         [Fact]
@@ -106,6 +115,57 @@ namespace RendaTia.Tests
         {
             var programs = Arr(_app.Get("/api/channel-epg?streamId=l1&epgId=ar.news")["programs"]);
             Assert.Equal("Morning News", Obj(programs.Single())["title"]);
+        }
+
+        [Fact]
+        public void GuideOfALocallyBuiltCustomCatalogComesFromItsOwnProgrammes()
+        {
+            var coded = new PlaylistEntity { id = 43, name = "Coded", type = "XTREAM", serverCode = "SC9", customTurboKey = "CUST_SC9" };
+            var cats = new List<MediaCategoryEntity> { new MediaCategoryEntity { kind = "LIVE", categoryId = "c1", name = "News", itemCount = 1 } };
+            var live = new List<LiveChannelEntity> { new LiveChannelEntity { streamId = "l1", num = 1, name = "News", categoryId = "c1", epgChannelId = "news" } };
+            _app.Core.Sqlite.BuildLocalSqliteCatalog("sc_sc9", cats, live, new List<VodMovieEntity>(), new List<SeriesEntity>(), new List<EpgProgramEntity>());
+            _app.AddPlaylist(coded, cats, live, new List<VodMovieEntity>(), new List<SeriesEntity>(),
+                new List<EpgProgramEntity> { new EpgProgramEntity { channelEpgId = "news", startEpochSec = _now - 600, endEpochSec = _now + 600, title = "Noon News" } });
+            Assert.Equal("Noon News", Obj(Arr(_app.Get("/api/channel-epg?streamId=l1&epgId=news")["programs"]).Single())["title"]);
+        }
+
+        [Fact]
+        public void TurboCatalogDownloadFallsBackToOneStreamWhenAPartFails()
+        {
+            var movies = Enumerable.Range(1, 3000).Select(i => new VodMovieEntity { streamId = "m" + i, name = new string('x', 900) + i, categoryId = "v1" }).ToList();
+            string built = _app.Core.Sqlite.BuildLocalSqliteCatalog("pl_77", new List<MediaCategoryEntity>(), new List<LiveChannelEntity>(), movies, new List<SeriesEntity>(), new List<EpgProgramEntity>()).FilePath;
+            byte[] file = File.ReadAllBytes(built);
+            Assert.True(file.Length > 2 * 1024 * 1024);
+
+            // A server that offers byte ranges but resets the connection of the first part.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    using (var client = server.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        var reader = new StreamReader(stream);
+                        string method = reader.ReadLine().Split(' ')[0], line, range = null;
+                        while ((line = reader.ReadLine()) != "") if (line.StartsWith("Range:", StringComparison.OrdinalIgnoreCase)) range = line.Substring(line.IndexOf('=') + 1);
+                        if (range == "0-" + (file.Length / 8 - 1)) { client.Client.LingerState = new LingerOption(true, 0); continue; }
+                        long from = range == null ? 0 : long.Parse(range.Split('-')[0]), to = range == null ? file.Length - 1 : long.Parse(range.Split('-')[1]);
+                        string head = (range == null ? "HTTP/1.1 200 OK" : $"HTTP/1.1 206 Partial Content\r\nContent-Range: bytes {from}-{to}/{file.Length}")
+                            + $"\r\nAccept-Ranges: bytes\r\nContent-Length: {to - from + 1}\r\nConnection: close\r\n\r\n";
+                        stream.Write(Encoding.ASCII.GetBytes(head), 0, head.Length);
+                        if (method != "HEAD") stream.Write(file, (int)from, (int)(to - from + 1));
+                    }
+                }
+            });
+            try
+            {
+                string url = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/x.db";
+                Assert.Equal("sc_ranged", _app.Core.Sqlite.DownloadAndMountTurboDbAsync("RANGED", new List<string> { url }, null).Result?.Key);
+                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(built), "*.tmp.p*"));
+            }
+            finally { server.Stop(); }
         }
 
         [Fact]
@@ -134,6 +194,9 @@ namespace RendaTia.Tests
             Assert.Equal(new[] { "l3", "l2" }, found.Select(f => (string)Obj(f["ch"])["streamId"]));
             Assert.Equal(new[] { "LIVE EPG", "MATCH STREAM" }, found.Select(f => (string)f["reason"]));
             Assert.Equal("Real Madrid v Barcelona", found[0]["prog"]);
+            // A short first team before a dash stays part of the fixture.
+            var fixture = Obj(Arr(_app.Post("/api/sport-match-channels", new { home = "PSG", away = "Lyon", sport = "football" })["channels"]).Single());
+            Assert.Equal("MATCH STREAM", fixture["reason"]);
         }
     }
 }
