@@ -183,7 +183,7 @@ namespace RendaTia
                     long nowSec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     string queryStreamId = !string.IsNullOrEmpty(ceEpgId) ? ceEpgId : ceStreamId;
                     var programs = _core.Sqlite.QueryChannelPrograms(pl, queryStreamId, nowSec - 21600, nowSec + 86400);
-                    bool hasCurrent = programs.Count(p => p.startEpochSec <= nowSec && p.endEpochSec >= nowSec) >= 2;
+                    bool hasCurrent = programs.Any(p => p.startEpochSec <= nowSec && p.endEpochSec >= nowSec);
                     if (!hasCurrent && !string.IsNullOrWhiteSpace(ceName))
                     {
                         var cloudPrograms = await _core.ResolveCloudChannelEpgAsync(pl, ceStreamId, ceName, ceCatName, ceEpgId);
@@ -399,9 +399,9 @@ namespace RendaTia
                     var dlDB = _core.Sqlite.GetOpened(pl);
                     int downloadCount = 0;
 
-                    if (!string.IsNullOrEmpty(dlDirect))
+                    if (!string.IsNullOrEmpty(dlDirect) && Uri.TryCreate(dlDirect, UriKind.Absolute, out var dlUri))
                     {
-                        string ext = Path.GetExtension(new Uri(dlDirect).AbsolutePath).TrimStart('.');
+                        string ext = Path.GetExtension(dlUri.AbsolutePath).TrimStart('.');
                         if (string.IsNullOrEmpty(ext) || ext.Length > 5) ext = "mp4";
                         string sub = dlType == "EPISODE" ? Path.Combine(dlRoot, "Series") : Path.Combine(dlRoot, "Movies");
                         _ = Task.Run(async () => { try { Directory.CreateDirectory(sub); using (var s = await _core.IptvStreamHttp.GetStreamAsync(dlDirect)) using (var f = File.Create(Path.Combine(sub, Path.GetFileNameWithoutExtension(dlTitle) + "." + ext))) await s.CopyToAsync(f); } catch { } });
@@ -443,7 +443,7 @@ namespace RendaTia
                         var srs = _core.Sqlite.QuerySeries(pl, ov, dlTargetId, "", "FEATURED", 10).Where(x => !x.isAdult).Take(8).ToList();
                         downloadCount = srs.Count;
                         string scFolder = Path.Combine(dlRoot, "Series", SanitizeDownloadComponent(dlTitle, "SeriesCategory"));
-                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.Item3.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SanitizeDownloadComponent(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SanitizeDownloadComponent(ep.title, "Ep") + "." + ext))) await s.CopyToAsync(f); } } });
+                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { try { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.Item3.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SanitizeDownloadComponent(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SanitizeDownloadComponent(ep.title, "Ep") + "." + ext))) await s.CopyToAsync(f); } } catch { } } });
                     }
                     WriteJson(resp, new { ok = downloadCount > 0, message = downloadCount, directory = dlRoot }); return;
 
@@ -510,6 +510,7 @@ namespace RendaTia
                         string[] pr = lfRange.Substring(6).Split('-');
                         if (pr.Length >= 1 && long.TryParse(pr[0], out long lfs)) lfStart = Math.Max(0L, Math.Min(lfs, lfLen - 1));
                         if (pr.Length >= 2 && long.TryParse(pr[1], out long lfe)) lfEnd = Math.Max(lfStart, Math.Min(lfe, lfLen - 1));
+                        if (pr.Length >= 2 && pr[0].Trim().Length == 0 && long.TryParse(pr[1], out long lfSuffix)) { lfStart = Math.Max(0L, lfLen - lfSuffix); lfEnd = lfLen - 1; }
                         resp.StatusCode = 206;
                         resp.Headers["Content-Range"] = $"bytes {lfStart}-{lfEnd}/{lfLen}";
                     }

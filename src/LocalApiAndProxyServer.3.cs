@@ -140,7 +140,7 @@ namespace RendaTia
 
                 // Pass through seek-supporting headers so players can range-seek VOD through this
                 // proxy (Accept-Ranges / Content-Range).
-                if (upstreamResp.Headers.AcceptRanges.Count > 0)
+                if (upstreamResp.Headers.AcceptRanges.Contains("bytes"))
                     resp.Headers["Accept-Ranges"] = "bytes";
                 if (upstreamResp.Content.Headers.ContentRange != null)
                     resp.Headers["Content-Range"] = upstreamResp.Content.Headers.ContentRange.ToString();
@@ -177,7 +177,7 @@ namespace RendaTia
                     catch { }
                 }
             }
-            catch { }
+            catch { if (upstreamResp == null) try { resp.StatusCode = 502; } catch { } }
             finally
             {
                 try { upstreamResp?.Dispose(); } catch { }
