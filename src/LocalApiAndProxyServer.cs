@@ -1,239 +1,251 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace RendaTia
 {
+    // ========================================================================
+    // Listener, routing, slots and the JSON helpers the handlers share
+    // ========================================================================
     public partial class LocalApiAndProxyServer : IDisposable
     {
-        private async Task<object> FetchLocalWeatherCachedAsync(bool force)
-        {
-            // Serve the cached object while it is under 15 minutes old unless force is set; only a
-            // successful forecast with a "current" block is ever cached, so failures are retried
-            // on every call.
-            if (!force && _cachedWeather != null && (DateTime.UtcNow - _cachedWeatherAt).TotalMinutes < 15.0)
-                return _cachedWeather;
+        private readonly CloudAndIptvManager _core;
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly HttpClient _streamHttp;
+        private readonly ConcurrentDictionary<string, CancellationTokenSource> _slotStreams = new ConcurrentDictionary<string, CancellationTokenSource>(StringComparer.Ordinal);
+        private object _cachedWeather;
+        private DateTime _cachedWeatherAt;
 
-            try
+        public string BaseUrl { get; }
+        public event Action<string> ThemeChanged;
+        public event Action<bool> FullscreenRequested;
+        /// <summary>op, url, title, subtitle, isLive, startMs.</summary>
+        public event Action<string, string, string, string, bool, long> NativePlayerRequested;
+
+        public LocalApiAndProxyServer(CloudAndIptvManager core)
+        {
+            _core = core;
+            // The proxy sets its own time limits, so the client has none.
+            var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None, AllowAutoRedirect = true, MaxConnectionsPerServer = 32 };
+            _streamHttp = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            _listener.Prefixes.Add(BaseUrl + "/");
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            _ = Task.Run(async () =>
             {
-                double lat = 0, lon = 0;
-                string city = "", cc = "";
-
-                string[] ipSrc = new string[] { "https://ipwho.is/", "https://ipapi.co/json/" };
-                foreach (string ipUrl in ipSrc)
+                while (!_cts.IsCancellationRequested)
                 {
-                    try
-                    {
-                        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
-                        {
-                            // The five second token is never passed to this request, so timing
-                            // depends on how ApiHttp itself is configured.
-                            string ipJson = await _core.ApiHttp.GetStringAsync(ipUrl);
-                            var ipData = NewJson().DeserializeObject(ipJson) as Dictionary<string, object>;
-                            if (ipData == null) continue;
-                            city = CloudAndIptvManager.Str(ipData, "city");
-                            cc = CloudAndIptvManager.Str(ipData, "country_code");
-                            double.TryParse(CloudAndIptvManager.Str(ipData, "latitude"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lat);
-                            double.TryParse(CloudAndIptvManager.Str(ipData, "longitude"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out lon);
-                            // Accept a source only when it gives a city and a non-zero position;
-                            // otherwise try the next one, keeping whatever the last attempt wrote
-                            // into city, lat and lon.
-                            if (!string.IsNullOrEmpty(city) && (Math.Abs(lat) > 0.01 || Math.Abs(lon) > 0.01)) break;
-                        }
-                    }
-                    catch { }
-                }
-
-                // Only a missing city triggers the fallback, so a city returned with a zero
-                // position is kept and the forecast is asked for 0,0.
-                if (string.IsNullOrEmpty(city))
-                {
-                    city = "London"; cc = "GB";
-                    lat = 51.5072;
-                    lon = -0.1276;
-                }
-
-                // The invariant culture keeps the decimal point a dot, and "0.####" trims
-                // coordinates to four places, so 51.50721 becomes 51.5072.
-                string wUrl = string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                    "https://api.open-meteo.com/v1/forecast?latitude={0:0.####}&longitude={1:0.####}&current=temperature_2m,apparent_temperature,relative_humidity_2m,weather_code,wind_speed_10m,is_day&daily=weather_code,temperature_2m_max,temperature_2m_min&timezone=auto&forecast_days=5", lat, lon);
-                string wJson = await _core.ApiHttp.GetStringAsync(wUrl);
-                var wData = NewJson().DeserializeObject(wJson) as Dictionary<string, object>;
-                object cObj; var cur = wData != null && wData.TryGetValue("current", out cObj) ? cObj as Dictionary<string, object> : null;
-                if (cur != null)
-                {
-                    double tC = 0; double.TryParse(CloudAndIptvManager.Str(cur, "temperature_2m"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out tC);
-                    double fL = 0; double.TryParse(CloudAndIptvManager.Str(cur, "apparent_temperature"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out fL);
-                    // Humidity defaults to 50 and is_day to 1 when those fields are missing or
-                    // unreadable.
-                    int rH = CloudAndIptvManager.Int(CloudAndIptvManager.Str(cur, "relative_humidity_2m"), 50);
-                    double ws = 0; double.TryParse(CloudAndIptvManager.Str(cur, "wind_speed_10m"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out ws);
-                    int wc = CloudAndIptvManager.Int(CloudAndIptvManager.Str(cur, "weather_code"), 0);
-                    bool isD = CloudAndIptvManager.Int(CloudAndIptvManager.Str(cur, "is_day"), 1) != 0;
-
-                    var daysArr = new List<object>();
-                    object dObj;
-                    if (wData.TryGetValue("daily", out dObj))
-                    {
-                        var daily = dObj as Dictionary<string, object>;
-                        if (daily != null)
-                        {
-                            var times = daily.TryGetValue("time", out var t) ? (t as System.Collections.IEnumerable)?.Cast<object>().ToList() : null;
-                            var codes = daily.TryGetValue("weather_code", out var wc2) ? (wc2 as System.Collections.IEnumerable)?.Cast<object>().ToList() : null;
-                            var maxT = daily.TryGetValue("temperature_2m_max", out var mx) ? (mx as System.Collections.IEnumerable)?.Cast<object>().ToList() : null;
-                            var minT = daily.TryGetValue("temperature_2m_min", out var mn) ? (mn as System.Collections.IEnumerable)?.Cast<object>().ToList() : null;
-                            if (times != null && maxT != null && minT != null)
-                            {
-                                // Keep at most four days even though five are requested, and never
-                                // index past the shortest of the time, max and min arrays, so a
-                                // short or uneven reply still yields aligned entries.
-                                int take = Math.Min(4, Math.Min(times.Count, Math.Min(maxT.Count, minT.Count)));
-                                for (int i = 0; i < take; i++)
-                                {
-                                    double dm = 0, dn2 = 0;
-                                    double.TryParse(Convert.ToString(maxT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dm);
-                                    double.TryParse(Convert.ToString(minT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dn2);
-                                    // A missing or unparsable daily code becomes 0, which labels
-                                    // the day as clear sky.
-                                    int dc = codes != null && i < codes.Count && int.TryParse(Convert.ToString(codes[i]), out var p) ? p : 0;
-                                    daysArr.Add(new { date = Convert.ToString(times[i]) ?? "", code = dc, hi = dm, lo = dn2 });
-                                }
-                            }
-                        }
-                    }
-
-                    var wObj = new
-                    {
-                        status = "ok",
-                        city, country = cc,
-                        tempC = tC, feels = fL, humidity = rH, windKmh = ws, code = wc, isDay = isD,
-                        label = WMOToLabel(wc),
-                        days = daysArr
-                    };
-                    _cachedWeather = wObj;
-                    _cachedWeatherAt = DateTime.UtcNow;
-                    return wObj;
-                }
-            }
-            catch { }
-            // Any failure, or a reply without "current", ends here and is not cached.
-            return new { status = "unavailable" };
-        }
-
-        public static string FindVlcPath()
-        {
-            string[] candidates = new string[]
-            {
-                @"C:\Program Files\VideoLAN\VLC\vlc.exe",
-                @"C:\Program Files (x86)\VideoLAN\VLC\vlc.exe",
-                @"C:\Program Files\DAUM\PotPlayer\PotPlayerMini64.exe"
-            };
-            // The first existing path wins in list order, so VLC is preferred over PotPlayer; an
-            // empty string means none was found.
-            return candidates.FirstOrDefault(File.Exists) ?? "";
-        }
-
-        public void Dispose()
-        {
-            // Cancel first so background loops stop before the listener and stream client are torn
-            // down.
-            _cts.Cancel();
-            // Stopping or closing a listener that has already shut down may throw, and disposal
-            // must still continue.
-            try { _listener.Stop(); _listener.Close(); } catch { }
-            _streamHttp.Dispose();
-        }
-
-        internal static string SanitizeDownloadComponent(string raw, string fallback = "Media")
-        {
-            if (string.IsNullOrWhiteSpace(raw)) return fallback;
-            var invalid = Path.GetInvalidFileNameChars();
-            // Invalid file name characters become spaces, then leading and trailing spaces and
-            // dots are dropped, so "..a:b.." becomes "a b". If nothing is left the fallback is
-            // used.
-            var cleaned = new string(raw.Select(c => invalid.Contains(c) ? ' ' : c).ToArray()).Trim().Trim('.');
-            // Names longer than 90 characters are cut to their first 90.
-            return string.IsNullOrWhiteSpace(cleaned) ? fallback : (cleaned.Length <= 90 ? cleaned : cleaned.Substring(0, 90));
-        }
-
-        internal static List<string> GetStringListFromPayload(Dictionary<string, object> d, string key)
-        {
-            var list = new List<string>();
-            object val2;
-            if (d == null || !d.TryGetValue(key, out val2)) return list;
-            var enumerable = val2 as System.Collections.IEnumerable;
-            // A string is itself enumerable, so it is rejected here to avoid splitting it into
-            // single characters.
-            if (enumerable == null || val2 is string) return list;
-            foreach (var item in enumerable)
-            {
-                var s = Convert.ToString(item);
-                // Blank items are skipped and the rest are trimmed; the list is empty when the key
-                // is absent or not a collection.
-                if (!string.IsNullOrWhiteSpace(s)) list.Add(s.Trim());
-            }
-            return list;
-        }
-
-        internal static IEnumerable<string> BuildResolveSearchCandidates(string t1, string t2)
-        {
-            // Matching ignores case, so variants that differ only in letter case are stored once.
-            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var add = new Action<string>(s =>
-            {
-                if (!string.IsNullOrWhiteSpace(s))
-                {
-                    var v = s.Trim();
-                    set.Add(v);
-                    // Each spelling gets its counterpart, so "Law & Order" adds "Law and Order"
-                    // and "Salt and Pepper" adds "Salt & Pepper".
-                    if (v.Contains("&")) set.Add(v.Replace("&", "and"));
-                    if (v.IndexOf(" and ", StringComparison.OrdinalIgnoreCase) >= 0)
-                        set.Add(Regex.Replace(v, @"\band\b", "&", RegexOptions.IgnoreCase));
-                    // "The Office" also adds "Office"; the length check leaves a bare "The "
-                    // without an empty variant.
-                    if (v.StartsWith("The ", StringComparison.OrdinalIgnoreCase) && v.Length > 5)
-                        set.Add(v.Substring(4).Trim());
+                    HttpListenerContext ctx;
+                    try { ctx = await _listener.GetContextAsync(); } catch { break; }
+                    _ = Task.Run(() => HandleRequestAsync(ctx));
                 }
             });
-            add(t1);
-            add(t2);
-            return set;
         }
 
-        internal static int TryParseYear(string y)
+        private async Task HandleRequestAsync(HttpListenerContext ctx)
         {
-            if (string.IsNullOrWhiteSpace(y))
-                return 0;
-            // Only standalone years from 1900 to 2099 match, so "(1999)" gives 1999 and "12019"
-            // gives 0.
-            var m = Regex.Match(y, @"\b(19\d\d|20\d\d)\b");
-            if (!m.Success)
-                return 0;
-            int v;
-            return int.TryParse(m.Value, out v) ? v : 0;
-        }
-
-        internal static string WMOToLabel(int code)
-        {
-            switch (code)
+            var req = ctx.Request;
+            var resp = ctx.Response;
+            try
             {
-                case 0: return "Clear Sky";
-                case 1: case 2: return "Partly Cloudy";
-                case 3: return "Overcast";
-                case 45: case 48: return "Foggy";
-                case 51: case 53: case 55: case 56: case 57: return "Drizzle";
-                case 61: case 63: case 65: case 66: case 67: case 80: case 81: case 82: return "Rain";
-                case 71: case 73: case 75: case 77: case 85: case 86: return "Snow";
-                case 95: case 96: case 99: return "Thunderstorm";
-                // Codes not listed, including any unknown value, are reported as "Clear".
-                default: return "Clear";
+                string path = req.Url.AbsolutePath;
+                if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase)) await HandleApiAsync(req, resp, path);
+                else if (path == "/proxy/stream") await HandleProxyRequest(req, resp);
+                else if (path == "/proxy/ffmpeg") await HandleFfmpegBridge(req, resp);
+                else if (path == "/proxy/hls") await HandleHlsProxyAsync(req, resp);
+                else await ServeStaticFileAsync(resp, path);
             }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("[LantaVan] " + req.Url.AbsolutePath + " failed: " + ex.Message);
+                try { resp.StatusCode = 500; resp.Close(); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// The page ships inside the assembly as resources named wwwroot/&lt;path&gt;.
+        /// </summary>
+        private static async Task ServeStaticFileAsync(HttpListenerResponse resp, string path)
+        {
+            string name = "wwwroot" + (path == "/" ? "/index.html" : path);
+            using (var s = typeof(LocalApiAndProxyServer).Assembly.GetManifestResourceStream(name))
+            {
+                if (s == null) { resp.StatusCode = 404; resp.Close(); return; }
+                string ext = Path.GetExtension(name).ToLowerInvariant();
+                resp.ContentType = ext == ".html" ? "text/html; charset=utf-8" : ext == ".js" ? "application/javascript; charset=utf-8" : ext == ".css" ? "text/css; charset=utf-8" : "application/octet-stream";
+                resp.ContentLength64 = s.Length;
+                await s.CopyToAsync(resp.OutputStream);
+                resp.Close();
+            }
+        }
+
+        /// <summary>
+        /// Fetches an HLS playlist and points every URI in it, resolved against the playlist's own
+        /// URL, back at this proxy: nested playlists at /proxy/hls, everything else at /proxy/stream.
+        /// </summary>
+        private async Task HandleHlsProxyAsync(HttpListenerRequest req, HttpListenerResponse resp)
+        {
+            var target = QueryParam(req, "url");
+            var ua = QueryParam(req, "ua");
+            var reference = QueryParam(req, "ref");
+            var slot = QueryParam(req, "slot");
+            if (string.IsNullOrEmpty(ua)) ua = "TiviMates";
+            if (string.IsNullOrWhiteSpace(target)) { resp.StatusCode = 400; resp.Close(); return; }
+
+            using var cts = !string.IsNullOrWhiteSpace(slot) ? BeginSlotStream(slot) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            cts.CancelAfter(TimeSpan.FromSeconds(15));
+            using var upstream = new HttpRequestMessage(HttpMethod.Get, target);
+            upstream.Headers.TryAddWithoutValidation("User-Agent", ua);
+            upstream.Headers.TryAddWithoutValidation("Accept", "*/*");
+            if (!string.IsNullOrEmpty(reference)) upstream.Headers.TryAddWithoutValidation("Referer", reference);
+            using var upstreamResp = await _streamHttp.SendAsync(upstream, cts.Token);
+            string body = await upstreamResp.Content.ReadAsStringAsync();
+            var baseUri = upstreamResp.RequestMessage?.RequestUri ?? new Uri(target);
+            string extra = "&ua=" + Uri.EscapeDataString(ua) + (string.IsNullOrEmpty(reference) ? "" : "&ref=" + Uri.EscapeDataString(reference));
+            string rewrite(string uri)
+            {
+                string abs = new Uri(baseUri, uri.Trim()).AbsoluteUri;
+                bool nested = abs.IndexOf(".m3u8", StringComparison.OrdinalIgnoreCase) >= 0;
+                return (nested ? "/proxy/hls" : "/proxy/stream") + "?url=" + Uri.EscapeDataString(abs) + extra;
+            }
+            var sb = new StringBuilder();
+            foreach (string raw in body.Split('\n'))
+            {
+                string line = raw.TrimEnd('\r');
+                if (line.Trim().Length == 0) sb.Append(line);
+                else if (line.StartsWith("#")) sb.Append(Regex.Replace(line, "URI=\"([^\"]*)\"", m => "URI=\"" + rewrite(m.Groups[1].Value) + "\""));
+                else sb.Append(rewrite(line));
+                sb.Append('\n');
+            }
+            byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
+            resp.StatusCode = (int)upstreamResp.StatusCode;
+            resp.ContentType = "application/vnd.apple.mpegurl";
+            resp.ContentLength64 = data.Length;
+            await resp.OutputStream.WriteAsync(data, 0, data.Length);
+            resp.Close();
+        }
+
+        /// <summary>
+        /// One source per slot key, linked to server shutdown; a new stream on a key cancels the
+        /// one already running under it.
+        /// </summary>
+        private CancellationTokenSource BeginSlotStream(string slot)
+        {
+            var cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            CancellationTokenSource previous = null;
+            _slotStreams.AddOrUpdate(slot, cts, (_, old) => { previous = old; return cts; });
+            try { previous?.Cancel(); } catch (ObjectDisposedException) { }
+            return cts;
+        }
+
+        private void AbortSlotStream(string slot)
+        {
+            if (string.IsNullOrEmpty(slot) || !_slotStreams.TryRemove(slot, out var cts)) return;
+            try { cts.Cancel(); } catch (ObjectDisposedException) { }
+        }
+
+        private async Task<(List<VodMovieEntity>, List<SeriesEntity>)> ComputeProfileImdbTop10Async(PlaylistEntity pl, PlaylistUserOverlay ov)
+        {
+            var movies = new List<VodMovieEntity>();
+            var series = new List<SeriesEntity>();
+            Dictionary<string, object> top = null;
+            foreach (string endpoint in _core.CloudEndpoints())
+            {
+                try
+                {
+                    top = NewJson().DeserializeObject(await _core.ApiHttp.GetStringAsync(endpoint + "/api/v2/home/imdb-top10")) as Dictionary<string, object>;
+                    if (top != null) break;
+                }
+                catch { }
+            }
+            if (top == null) return (movies, series);
+
+            foreach (var entry in Top10Entries(top, "movies"))
+            {
+                var hit = ResolveTop10Entry(entry, c => _core.Sqlite.QueryMovies(pl, ov, "ALL", c, "TOP_RATED", 40), m => m.year);
+                if (hit != null && !hit.isLocked && movies.Count < 10 && movies.All(m => m.streamId != hit.streamId)) movies.Add(hit);
+            }
+            foreach (var entry in Top10Entries(top, "series"))
+            {
+                var hit = ResolveTop10Entry(entry, c => _core.Sqlite.QuerySeries(pl, ov, "ALL", c, "TOP_RATED", 40), s => s.year);
+                if (hit != null && !hit.isLocked && series.Count < 10 && series.All(s => s.seriesId != hit.seriesId)) series.Add(hit);
+            }
+            return (movies, series);
+        }
+
+        private static IEnumerable<Dictionary<string, object>> Top10Entries(Dictionary<string, object> top, string key)
+        {
+            return top.TryGetValue(key, out var list) && list is object[] arr ? arr.OfType<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>();
+        }
+
+        /// <summary>
+        /// The first candidate spelling with any hit decides: its first hit of the entry's year
+        /// when both years are known, else its first hit.
+        /// </summary>
+        private static T ResolveTop10Entry<T>(Dictionary<string, object> entry, Func<string, List<T>> query, Func<T, string> yearOf) where T : class
+        {
+            int year = TryParseYear(CloudAndIptvManager.Str(entry, "year"));
+            foreach (string candidate in BuildResolveSearchCandidates(CloudAndIptvManager.Str(entry, "title"), CloudAndIptvManager.Str(entry, "originalTitle")))
+            {
+                var hits = query(candidate);
+                if (hits.Count == 0) continue;
+                return hits.FirstOrDefault(h => year > 0 && TryParseYear(yearOf(h)) == year) ?? hits[0];
+            }
+            return null;
+        }
+
+        private static JavaScriptSerializer NewJson() => new JavaScriptSerializer { MaxJsonLength = int.MaxValue, RecursionLimit = 64 };
+
+        /// <summary>The decoded value of a query-string parameter, or null when it is absent.</summary>
+        private static string QueryParam(HttpListenerRequest req, string name)
+        {
+            string raw = req.RawUrl ?? "";
+            int q = raw.IndexOf('?');
+            if (q < 0) return null;
+            foreach (string part in raw.Substring(q + 1).Split('&'))
+            {
+                int eq = part.IndexOf('=');
+                string key = Uri.UnescapeDataString((eq < 0 ? part : part.Substring(0, eq)).Replace('+', ' '));
+                if (key == name) return eq < 0 ? "" : Uri.UnescapeDataString(part.Substring(eq + 1).Replace('+', ' '));
+            }
+            return null;
+        }
+
+        private static void WriteJson(HttpListenerResponse resp, object obj)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(NewJson().Serialize(obj));
+            resp.ContentType = "application/json; charset=utf-8";
+            resp.ContentLength64 = data.Length;
+            resp.OutputStream.Write(data, 0, data.Length);
+            resp.Close();
+        }
+
+        /// <summary>The JSON body as a dictionary; empty, never null, for an empty or non-object body.</summary>
+        private static async Task<Dictionary<string, object>> ReadBodyDictAsync(HttpListenerRequest req)
+        {
+            string body;
+            using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) body = await reader.ReadToEndAsync();
+            try { if (NewJson().DeserializeObject(body) is Dictionary<string, object> d) return d; } catch { }
+            return new Dictionary<string, object>();
         }
     }
 }
