@@ -18,8 +18,8 @@ namespace RendaTia
 
             HashSet<string> allowed  = opened.AllowedCategoryIds(kind, pl.allowedPrefixes);
             // Controls are keyed as targetType_targetId, ignoring case, so lookups must build the
-            // same shape, as line 44 does. Only the first control per key is kept.
-            var posDict = overlay?.mediaControls?
+            // same shape, as the loop below does. Only the first control per key is kept.
+            var controlsByKey = overlay?.mediaControls?
                 .GroupBy(c => c.targetType + "_" + c.targetId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase)
                 ?? new Dictionary<string, UserMediaControlEntity>();
@@ -44,7 +44,7 @@ namespace RendaTia
                 if (allowed != null && !allowed.Contains(c.categoryId)) continue;
 
                 UserMediaControlEntity ctrl;
-                posDict.TryGetValue(ctype + "_" + c.categoryId, out ctrl);
+                controlsByKey.TryGetValue(ctype + "_" + c.categoryId, out ctrl);
                 if (ctrl != null && ctrl.isHidden) continue;
 
                 // A category counts as adult via server metadata or its name text.
@@ -189,37 +189,33 @@ namespace RendaTia
             var items = new List<LiveChannelEntity>();
             // Compute locked category IDs (server metadata + manual overlay) once per query
             var lockedCats = GetLockedCategoryIds(opened, "LIVE", overlay);
-            // In All Categories view, hide locked channels.
-            // In a specific-category view, keep them — the user explicitly chose the topic.
-            bool applyCategoryLock = isAllCategories;
             // The query lock serialises use of the shared native handle. The statement is
             // finalized in every path, including when reading stops early at 'limit'.
             lock (opened.QueryLock)
             {
-                IntPtr o = NativeSqlite.Prepare(opened.DbHandle, sql);
-                if (o == IntPtr.Zero) return items;
+                IntPtr stmt = NativeSqlite.Prepare(opened.DbHandle, sql);
+                if (stmt == IntPtr.Zero) return items;
                 try
                 {
-                    for (int j = 0; j < binds.Count; j++) NativeSqlite.BindText(o, j + 1, binds[j]);
+                    for (int j = 0; j < binds.Count; j++) NativeSqlite.BindText(stmt, j + 1, binds[j]);
                     // Rows are read in rowid order and filtered as they come, so reading stops as
-                    // soon as 'limit' channels survive the hidden, allowed and lock checks; 100 is
-                    // SQLite's SQLITE_ROW result code.
-                    while (NativeSqlite.sqlite3_step(o) == 100 && items.Count < limit)
+                    // soon as 'limit' channels survive the hidden, allowed and lock checks.
+                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW && items.Count < limit)
                     {
-                        string sid  = NativeSqlite.ColString(o, 0);
-                        string cat  = NativeSqlite.ColString(o, 4);
+                        string sid  = NativeSqlite.ColString(stmt, 0);
+                        string cat  = NativeSqlite.ColString(stmt, 4);
                         if (string.IsNullOrEmpty(sid) || hidden.Contains(sid)) continue;
                         if (allowed != null && !allowed.Contains(cat)) continue;
-                        var entity = BuildLiveEntity(opened, pl.id, o, cleanBase, encU, encP,
+                        var entity = BuildLiveEntity(opened, pl.id, stmt, cleanBase, encU, encP,
                                                      livePrefix, liveSuffix, hlsSuffix, overlay, ctrlBySid, lockedCats);
                         // Locked channels are dropped only in the All Categories view; a category
                         // the user opened directly keeps them, with their logos blanked by
                         // BuildLiveEntity.
-                        if (applyCategoryLock && entity.isLocked) continue;
+                        if (isAllCategories && entity.isLocked) continue;
                         items.Add(entity);
                     }
                 }
-                finally { NativeSqlite.sqlite3_finalize(o); }
+                finally { NativeSqlite.sqlite3_finalize(stmt); }
             }
 
             // The guide is read from the separate EPG database when one is open, and otherwise
@@ -268,16 +264,16 @@ namespace RendaTia
             var lockedCats = GetLockedCategoryIds(opened, "LIVE", overlay);
             lock (opened.QueryLock)
             {
-                IntPtr o = NativeSqlite.Prepare(opened.DbHandle, sql);
-                if (o == IntPtr.Zero) return items;
+                IntPtr stmt = NativeSqlite.Prepare(opened.DbHandle, sql);
+                if (stmt == IntPtr.Zero) return items;
                 try
                 {
-                    for (int j = 0; j < workIds.Count; j++) NativeSqlite.BindText(o, j + 1, workIds[j]);
-                    while (NativeSqlite.sqlite3_step(o) == 100)
-                        items.Add(BuildLiveEntity(opened, pl.id, o, cleanBase, encU, encP,
+                    for (int j = 0; j < workIds.Count; j++) NativeSqlite.BindText(stmt, j + 1, workIds[j]);
+                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
+                        items.Add(BuildLiveEntity(opened, pl.id, stmt, cleanBase, encU, encP,
                                                   livePrefix, liveSuffix, hlsSuffix, overlay, ctrlBySid, lockedCats));
                 }
-                finally { NativeSqlite.sqlite3_finalize(o); }
+                finally { NativeSqlite.sqlite3_finalize(stmt); }
             }
 
             AttachNowNextEpg(GetOpenedForEpg(pl) ?? opened, pl.id, items);
@@ -381,17 +377,17 @@ namespace RendaTia
 
             lock (opened.QueryLock)
             {
-                IntPtr o = NativeSqlite.Prepare(opened.DbHandle, sql);
-                if (o == IntPtr.Zero) return;
+                IntPtr stmt = NativeSqlite.Prepare(opened.DbHandle, sql);
+                if (stmt == IntPtr.Zero) return;
                 try
                 {
                     int j = 1;
-                    foreach (var k in keys) NativeSqlite.BindText(o, j++, k);
-                    NativeSqlite.sqlite3_bind_int64(o, j++, now);
-                    NativeSqlite.sqlite3_bind_int64(o, j++, to);
-                    while (NativeSqlite.sqlite3_step(o) == 100)
+                    foreach (var k in keys) NativeSqlite.BindText(stmt, j++, k);
+                    NativeSqlite.sqlite3_bind_int64(stmt, j++, now);
+                    NativeSqlite.sqlite3_bind_int64(stmt, j++, to);
+                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                     {
-                        string key = NativeSqlite.ColString(o, 1);
+                        string key = NativeSqlite.ColString(stmt, 1);
                         if (!grouped.TryGetValue(key, out var list))
                         {
                             list = new List<EpgProgramEntity>();
@@ -403,18 +399,18 @@ namespace RendaTia
                         {
                             list.Add(new EpgProgramEntity
                             {
-                                id            = NativeSqlite.ColLong(o, 0),
+                                id            = NativeSqlite.ColLong(stmt, 0),
                                 playlistId    = playlistId,
                                 channelEpgId  = key,
-                                startEpochSec = NativeSqlite.ColLong(o, 2),
-                                endEpochSec   = NativeSqlite.ColLong(o, 3),
-                                title         = NativeSqlite.ColString(o, 4),
-                                description   = NativeSqlite.ColString(o, 5)
+                                startEpochSec = NativeSqlite.ColLong(stmt, 2),
+                                endEpochSec   = NativeSqlite.ColLong(stmt, 3),
+                                title         = NativeSqlite.ColString(stmt, 4),
+                                description   = NativeSqlite.ColString(stmt, 5)
                             });
                         }
                     }
                 }
-                finally { NativeSqlite.sqlite3_finalize(o); }
+                finally { NativeSqlite.sqlite3_finalize(stmt); }
             }
 
             foreach (var ch in channels)
@@ -424,13 +420,12 @@ namespace RendaTia
                 // because nothing is assigned to them here.
                 if (grouped.TryGetValue(key, out var list) && list.Count > 0)
                 {
-                    var now2 = now;
                     // Using >= at the end means a programme ending exactly now can still be
                     // reported as current.
-                    ch.nowProgram   = list.FirstOrDefault(p => p.startEpochSec <= now2 && p.endEpochSec >= now2);
+                    ch.nowProgram   = list.FirstOrDefault(p => p.startEpochSec <= now && p.endEpochSec >= now);
                     // Anything starting after now is upcoming; the first becomes next and the
                     // second becomes later.
-                    var upcoming    = list.Where(p => p.startEpochSec > now2).OrderBy(p => p.startEpochSec).ToList();
+                    var upcoming    = list.Where(p => p.startEpochSec > now).OrderBy(p => p.startEpochSec).ToList();
                     ch.nextProgram  = upcoming.Count > 0 ? upcoming[0] : null;
                     ch.laterProgram = upcoming.Count > 1 ? upcoming[1] : null;
                 }
@@ -451,26 +446,26 @@ namespace RendaTia
                          "AND endEpochSec > ? AND startEpochSec < ? ORDER BY startEpochSec ASC LIMIT 60";
             lock (opened.QueryLock)
             {
-                IntPtr o = NativeSqlite.Prepare(opened.DbHandle, sql);
-                if (o == IntPtr.Zero) return items;
+                IntPtr stmt = NativeSqlite.Prepare(opened.DbHandle, sql);
+                if (stmt == IntPtr.Zero) return items;
                 try
                 {
-                    NativeSqlite.BindText(o, 1, epgKey);
-                    NativeSqlite.sqlite3_bind_int64(o, 2, fromSec);
-                    NativeSqlite.sqlite3_bind_int64(o, 3, toSec);
-                    while (NativeSqlite.sqlite3_step(o) == 100)
+                    NativeSqlite.BindText(stmt, 1, epgKey);
+                    NativeSqlite.sqlite3_bind_int64(stmt, 2, fromSec);
+                    NativeSqlite.sqlite3_bind_int64(stmt, 3, toSec);
+                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                         items.Add(new EpgProgramEntity
                         {
-                            id           = NativeSqlite.ColLong(o, 0),
+                            id           = NativeSqlite.ColLong(stmt, 0),
                             playlistId   = pl.id,
-                            channelEpgId = NativeSqlite.ColString(o, 1),
-                            startEpochSec = NativeSqlite.ColLong(o, 2),
-                            endEpochSec   = NativeSqlite.ColLong(o, 3),
-                            title        = NativeSqlite.ColString(o, 4),
-                            description  = NativeSqlite.ColString(o, 5)
+                            channelEpgId = NativeSqlite.ColString(stmt, 1),
+                            startEpochSec = NativeSqlite.ColLong(stmt, 2),
+                            endEpochSec   = NativeSqlite.ColLong(stmt, 3),
+                            title        = NativeSqlite.ColString(stmt, 4),
+                            description  = NativeSqlite.ColString(stmt, 5)
                         });
                 }
-                finally { NativeSqlite.sqlite3_finalize(o); }
+                finally { NativeSqlite.sqlite3_finalize(stmt); }
             }
             return items;
         }

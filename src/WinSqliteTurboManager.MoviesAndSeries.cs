@@ -262,8 +262,8 @@ namespace RendaTia
                         if (!string.IsNullOrEmpty(relPath))
                         {
                             var built = relPath.Replace("{U}", eu).Replace("{P}", ep);
-                            streamUrl = built != null && built.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                                ? built : pfx + "/" + relPath.Replace("{U}", eu).Replace("{P}", ep).TrimStart('/');
+                            streamUrl = built.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                                ? built : pfx + "/" + built.TrimStart('/');
                         }
                         else streamUrl = urlPrefix + streamId + "." + ext;
 

@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 
 namespace RendaTia
 {
-public partial class WinSqliteTurboManager
-{
+    public partial class WinSqliteTurboManager
+    {
         /// <summary>
         /// Builds one platform's detail view. Genre lists are filled for every tab that has
         /// categories, but items are loaded only for the selected tab. Returns an empty DTO when
@@ -16,17 +16,17 @@ public partial class WinSqliteTurboManager
         public MediaPlatformDetailDto QueryMediaPlatformDetail(PlaylistEntity pl, PlaylistUserOverlay overlay, string platformId,
             string tab, string genre, string sort = "FEATURED", int limit = 240)
         {
-            var r = new MediaPlatformDetailDto();
-            var o = GetOpened(pl);
-            if (o == null || string.IsNullOrWhiteSpace(platformId)) return r;
+            var detail = new MediaPlatformDetailDto();
+            var opened = GetOpened(pl);
+            if (opened == null || string.IsNullOrWhiteSpace(platformId)) return detail;
 
             var platforms = QueryMediaPlatforms(pl, overlay);
             var plat = platforms.FirstOrDefault(p => p.platformId == platformId);
-            if (plat == null) return r;
-            r.platform = plat;
+            if (plat == null) return detail;
+            detail.platform = plat;
 
             // Only this platform's categories.
-            var all = LoadTrimmedPlatformLinks(pl, o, overlay).Where(l => l.PlatformId == platformId).ToList();
+            var all = LoadTrimmedPlatformLinks(pl, opened, overlay).Where(l => l.PlatformId == platformId).ToList();
             var movieCats = all.Where(l => l.Kind == "VOD").ToList();
             var seriesCats = all.Where(l => l.Kind == "SERIES").ToList();
             var liveCats = all.Where(l => l.Kind == "LIVE").ToList();
@@ -36,10 +36,10 @@ public partial class WinSqliteTurboManager
             // movies, series, live.
             if (selTab != "MOVIES" && selTab != "SERIES" && selTab != "LIVE")
                 selTab = plat.movieCount > 0 ? "MOVIES" : plat.seriesCount > 0 ? "SERIES" : "LIVE";
-            r.selectedTab = selTab;
+            detail.selectedTab = selTab;
 
             var selGenre = string.IsNullOrWhiteSpace(genre) ? "ALL" : genre.Trim();
-            r.selectedGenre = selGenre;
+            detail.selectedGenre = selGenre;
 
             // Hidden IDs are compared without regard to case, matching the case-insensitive IDs
             // used everywhere else here.
@@ -60,7 +60,7 @@ public partial class WinSqliteTurboManager
                 var inClause = string.Join(",", catIds.Select(_ => "?"));
                 var sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath " +
                           "FROM vod_movies WHERE categoryId IN (" + inClause + ") ORDER BY addedAt DESC, rating10 DESC, rowid DESC LIMIT 2400";
-                var movies = RunVodQuery(pl, o, overlay, sql, catIds, null, hiddenMovies, 2400, true);
+                var movies = RunVodQuery(pl, opened, overlay, sql, catIds, null, hiddenMovies, 2400, true);
 
                 var movieGenreMap = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
                 var genreCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -118,7 +118,7 @@ public partial class WinSqliteTurboManager
                     var allTitles = queryTitles.Keys.Take(450).ToList();
                     if (allTitles.Count > 0)
                     {
-                        lock (o.QueryLock)
+                        lock (opened.QueryLock)
                         {
                             // Titles are queried 150 at a time, so a 450-title list needs 3
                             // statements. A statement that fails to prepare skips its chunk and
@@ -128,7 +128,7 @@ public partial class WinSqliteTurboManager
                                 var chunk = allTitles.Skip(off).Take(150).ToList();
                                 var clause = string.Join(",", chunk.Select(_ => "?"));
                                 var sql2 = "SELECT cleanTitle, categoryId FROM vod_movies WHERE cleanTitle IN (" + clause + ") COLLATE NOCASE";
-                                var s2 = NativeSqlite.Prepare(o.DbHandle, sql2);
+                                var s2 = NativeSqlite.Prepare(opened.DbHandle, sql2);
                                 if (s2 == IntPtr.Zero) continue;
                                 try
                                 {
@@ -142,7 +142,7 @@ public partial class WinSqliteTurboManager
                                         // categories with a known name in VodCatNames can add a
                                         // genre.
                                         if (known.Contains(catId)) continue;
-                                        if (!o.VodCatNames.TryGetValue(catId, out var catName)) continue;
+                                        if (!opened.VodCatNames.TryGetValue(catId, out var catName)) continue;
                                         var role = ClassifyPlatformGenre(catName, "VOD");
                                         if (role == "Featured Movies") continue;
                                         if (queryTitles.TryGetValue(title, out var sids))
@@ -155,9 +155,9 @@ public partial class WinSqliteTurboManager
                     }
                 }
 
-                r.movieGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = movies.Count });
+                detail.movieGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = movies.Count });
                 foreach (var kv in genreCounts.Where(kv => kv.Value >= 1).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key))
-                    r.movieGenres.Add(new MediaPlatformGenreDto { id = kv.Key, name = kv.Key, count = kv.Value });
+                    detail.movieGenres.Add(new MediaPlatformGenreDto { id = kv.Key, name = kv.Key, count = kv.Value });
 
                 IEnumerable<VodMovieEntity> fmovies = selGenre.Equals("ALL", StringComparison.OrdinalIgnoreCase)
                     ? movies
@@ -175,16 +175,16 @@ public partial class WinSqliteTurboManager
                 };
                 // The SQL fetch is capped at 2400 rows and the result at limit. Genre counts are
                 // taken over the full fetched set, not over the returned page.
-                r.movies = fmovies.Take(limit).ToList();
+                detail.movies = fmovies.Take(limit).ToList();
             }
             else if (movieCats.Count > 0)
             {
                 // When another tab is selected, genre counts come from the stored category
                 // ItemCount instead of a query. These counts don't subtract hidden items.
-                r.movieGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.movieCount });
+                detail.movieGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.movieCount });
                 foreach (var g in movieCats.GroupBy(l => l.GenreName, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.ItemCount)))
                     if (g.Key != "Featured Movies" || movieCats.Select(l => l.GenreName).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
-                        r.movieGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
+                        detail.movieGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
             }
 
             if (seriesCats.Count > 0 && selTab == "SERIES")
@@ -195,11 +195,11 @@ public partial class WinSqliteTurboManager
                 var inClause = string.Join(",", catIds.Select(_ => "?"));
                 var sql = "SELECT seriesId, name, cleanTitle, year, poster, categoryId, tmdbId, rating10, genres, lastModified " +
                           "FROM tv_series WHERE categoryId IN (" + inClause + ") ORDER BY lastModified DESC, rating10 DESC, rowid DESC LIMIT 2400";
-                var seriesList = RunSeriesQuery(pl, o, overlay, sql, catIds, null, hiddenSeries, 2400, true);
+                var seriesList = RunSeriesQuery(pl, opened, overlay, sql, catIds, null, hiddenSeries, 2400, true);
 
                 var serGenreMap = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
                 var genreCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                Action<string, string> add = (sid, name) =>
+                Action<string, string> addSeriesRole = (sid, name) =>
                 {
                     if (string.IsNullOrWhiteSpace(sid) || string.IsNullOrWhiteSpace(name)) return;
                     HashSet<string> set;
@@ -210,19 +210,19 @@ public partial class WinSqliteTurboManager
                 foreach (var s0 in seriesList)
                 {
                     if (!string.IsNullOrWhiteSpace(s0.genres))
-                        foreach (var plu in s0.genres.Split(new[] { ',', '/', '|', '•', ';' }, StringSplitOptions.RemoveEmptyEntries))
+                        foreach (var part in s0.genres.Split(new[] { ',', '/', '|', '•', ';' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            var tok = NormalizeSeriesGenreToken(plu);
-                            if (!string.IsNullOrEmpty(tok)) add(s0.seriesId, tok);
+                            var tok = NormalizeSeriesGenreToken(part);
+                            if (!string.IsNullOrEmpty(tok)) addSeriesRole(s0.seriesId, tok);
                         }
                     if (catMap.TryGetValue(s0.categoryId ?? "", out var rawCat) &&
                         (hasMultiSerGenre || rawCat != "Featured Series"))
-                        add(s0.seriesId, rawCat);
+                        addSeriesRole(s0.seriesId, rawCat);
                 }
 
-                r.seriesGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = seriesList.Count });
+                detail.seriesGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = seriesList.Count });
                 foreach (var kv in genreCounts.Where(kv => kv.Value >= 1).OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key))
-                    r.seriesGenres.Add(new MediaPlatformGenreDto { id = kv.Key, name = kv.Key, count = kv.Value });
+                    detail.seriesGenres.Add(new MediaPlatformGenreDto { id = kv.Key, name = kv.Key, count = kv.Value });
 
                 IEnumerable<SeriesEntity> fseries = selGenre.Equals("ALL", StringComparison.OrdinalIgnoreCase)
                     ? seriesList
@@ -235,23 +235,23 @@ public partial class WinSqliteTurboManager
                     "A_TO_Z" => fseries.OrderBy(s0 => string.IsNullOrEmpty(s0.cleanTitle) ? s0.name : s0.cleanTitle),
                     _ => fseries,
                 };
-                r.series = fseries.Take(limit).ToList();
+                detail.series = fseries.Take(limit).ToList();
             }
             else if (seriesCats.Count > 0)
             {
-                r.seriesGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.seriesCount });
+                detail.seriesGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Genres", count = plat.seriesCount });
                 foreach (var g in seriesCats.GroupBy(l => l.GenreName, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.ItemCount)))
                     if (g.Key != "Featured Series" || seriesCats.Select(l => l.GenreName).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)
-                        r.seriesGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
+                        detail.seriesGenres.Add(new MediaPlatformGenreDto { id = g.Key, name = g.Key, count = g.Sum(y => y.ItemCount) });
             }
 
             if (liveCats.Count > 0)
             {
-                r.liveGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Channels", count = plat.liveCount });
+                detail.liveGenres.Add(new MediaPlatformGenreDto { id = "ALL", name = "All Channels", count = plat.liveCount });
                 // Live genres are grouped by raw category name. The genre id is the first
                 // category's id, but channel filtering below matches on the name.
                 foreach (var g in liveCats.GroupBy(l => l.RawName, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Sum(y => y.ItemCount)))
-                    r.liveGenres.Add(new MediaPlatformGenreDto { id = g.First().CategoryId, name = g.Key, count = g.Sum(y => y.ItemCount) });
+                    detail.liveGenres.Add(new MediaPlatformGenreDto { id = g.First().CategoryId, name = g.Key, count = g.Sum(y => y.ItemCount) });
 
                 if (selTab == "LIVE")
                 {
@@ -270,7 +270,7 @@ public partial class WinSqliteTurboManager
                         var liveBase = baseUrl + "/live/" + user + "/" + pass + "/";
                         var liveExtStr = "." + liveExt;
                         var altExt = liveExt == "m3u8" ? ".ts" : ".m3u8";
-                        var lockedCats = GetLockedCategoryIds(o, "LIVE", overlay);
+                        var lockedCats = GetLockedCategoryIds(opened, "LIVE", overlay);
                         var controlMap = overlay.mediaControls
                             .Where(c => c.targetType == "LIVE_CHANNEL")
                             .GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase)
@@ -279,9 +279,9 @@ public partial class WinSqliteTurboManager
                         var liveColSql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath " +
                                          "FROM live_channels WHERE categoryId IN (" + catInClause + ") ORDER BY num ASC, rowid ASC LIMIT ?";
                         var list = new List<LiveChannelEntity>();
-                        lock (o.QueryLock)
+                        lock (opened.QueryLock)
                         {
-                            var ls = NativeSqlite.Prepare(o.DbHandle, liveColSql);
+                            var ls = NativeSqlite.Prepare(opened.DbHandle, liveColSql);
                             if (ls != IntPtr.Zero)
                             {
                                 try
@@ -298,7 +298,7 @@ public partial class WinSqliteTurboManager
                                         // Locked channels are built and then dropped, so either
                                         // one can leave fewer than limit rows.
                                         if (string.IsNullOrEmpty(sid) || hiddenLive.Contains(sid)) continue;
-                                        var ch = BuildLiveEntity(o, pl.id, ls, baseUrl, user, pass, liveBase, liveExtStr, altExt, overlay, controlMap, lockedCats);
+                                        var ch = BuildLiveEntity(opened, pl.id, ls, baseUrl, user, pass, liveBase, liveExtStr, altExt, overlay, controlMap, lockedCats);
                                         if (ch.isLocked) continue;
                                         list.Add(ch);
                                     }
@@ -309,14 +309,13 @@ public partial class WinSqliteTurboManager
                         // Guide data prefers the playlist's separate EPG connection and falls back
                         // to the catalog connection when none is open. It is attached after the
                         // query lock is released, so it never runs while that lock is held.
-                        AttachNowNextEpg(GetOpenedForEpg(pl) ?? o, pl.id, list);
-                        r.liveChannels = list;
+                        AttachNowNextEpg(GetOpenedForEpg(pl) ?? opened, pl.id, list);
+                        detail.liveChannels = list;
                     }
                 }
             }
 
-            return r;
+            return detail;
         }
-
-}
+    }
 }

@@ -8,9 +8,9 @@ namespace RendaTia
 {
     public partial class WinSqliteTurboManager
     {
-        private List<WinSqliteTurboManager.PlatformCatLink> LoadTrimmedPlatformLinks(PlaylistEntity pl, OpenedCatalogDb opened, PlaylistUserOverlay overlay)
+        private List<PlatformCatLink> LoadTrimmedPlatformLinks(PlaylistEntity pl, OpenedCatalogDb opened, PlaylistUserOverlay overlay)
         {
-            List<WinSqliteTurboManager.PlatformCatLink> links = new List<WinSqliteTurboManager.PlatformCatLink>();
+            List<PlatformCatLink> links = new List<PlatformCatLink>();
             if (pl == null || opened == null) return links;
 
             HashSet<string> allowedVod = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
@@ -21,9 +21,9 @@ namespace RendaTia
             HashSet<string> lockedSer = GetLockedCategoryIds(opened, "SERIES", overlay);
             HashSet<string> lockedLive = GetLockedCategoryIds(opened, "LIVE", overlay);
 
-            HashSet<string> hiddenVod = new HashSet<string>(overlay.mediaControls.Where((UserMediaControlEntity c) => c.targetType == "VOD_CATEGORY" && c.isHidden).Select((UserMediaControlEntity c) => c.targetId), StringComparer.OrdinalIgnoreCase);
-            HashSet<string> hiddenSer = new HashSet<string>(overlay.mediaControls.Where((UserMediaControlEntity c) => c.targetType == "SERIES_CATEGORY" && c.isHidden).Select((UserMediaControlEntity c) => c.targetId), StringComparer.OrdinalIgnoreCase);
-            HashSet<string> hiddenLive = new HashSet<string>(overlay.mediaControls.Where((UserMediaControlEntity c) => c.targetType == "LIVE_CATEGORY" && c.isHidden).Select((UserMediaControlEntity c) => c.targetId), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> hiddenVod = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "VOD_CATEGORY" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> hiddenSer = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "SERIES_CATEGORY" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> hiddenLive = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "LIVE_CATEGORY" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
 
             // Any kind other than VOD or SERIES falls to the LIVE sets. An unexpected kind from
             // the table is therefore judged by live rules, though the counting loop later ignores
@@ -63,9 +63,9 @@ namespace RendaTia
                         readFromSql = true;
                         try
                         {
-                            // 100 is SQLITE_ROW. Any other step result, whether done or an error,
-                            // ends the loop quietly and keeps the links gathered so far.
-                            while (NativeSqlite.sqlite3_step(stmt) == 100)
+                            // Any step result other than a row, whether done or an error, ends the
+                            // loop quietly and keeps the links gathered so far.
+                            while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                             {
                                 string platformId = NativeSqlite.ColString(stmt, 0);
                                 string rawKind = NativeSqlite.ColString(stmt, 1).ToUpperInvariant();
@@ -78,7 +78,7 @@ namespace RendaTia
                                 if (itemCount <= 0 || String.IsNullOrEmpty(platformId) || String.IsNullOrEmpty(cid)) continue;
                                 if (!isCatPermitted(rawKind, cid, rawName)) continue;
 
-                                links.Add(new WinSqliteTurboManager.PlatformCatLink
+                                links.Add(new PlatformCatLink
                                 {
                                     PlatformId = platformId,
                                     Kind = rawKind,
@@ -123,7 +123,7 @@ namespace RendaTia
                     // patterns match its name. It only drops repeats of the same platform, kind
                     // and id triple.
                     if (!seenPairs.Add(key)) continue;
-                    links.Add(new WinSqliteTurboManager.PlatformCatLink
+                    links.Add(new PlatformCatLink
                     {
                         PlatformId = pdef.Id,
                         Kind = kind,
@@ -142,13 +142,13 @@ namespace RendaTia
             OpenedCatalogDb opened = GetOpened(pl);
             if (opened == null) return new List<MediaPlatformSummaryDto>();
 
-            List<WinSqliteTurboManager.PlatformCatLink> links = LoadTrimmedPlatformLinks(pl, opened, overlay);
+            List<PlatformCatLink> links = LoadTrimmedPlatformLinks(pl, opened, overlay);
             if (links.Count == 0) return new List<MediaPlatformSummaryDto>();
 
-            Dictionary<string, PlatformDef> platformById = MediaPlatformDefs.ToDictionary((PlatformDef d) => d.Id, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, PlatformDef> platformById = MediaPlatformDefs.ToDictionary(d => d.Id, StringComparer.OrdinalIgnoreCase);
             Dictionary<string, MediaPlatformSummaryDto> byId = new Dictionary<string, MediaPlatformSummaryDto>(StringComparer.OrdinalIgnoreCase);
 
-            foreach (WinSqliteTurboManager.PlatformCatLink p in links)
+            foreach (PlatformCatLink p in links)
             {
                 MediaPlatformSummaryDto pd;
                 if (!byId.TryGetValue(p.PlatformId, out pd))
@@ -179,7 +179,7 @@ namespace RendaTia
             // Platforms with any movies or series come before live-only ones, and each group is
             // ordered by sortOrder. For example, a live-only platform with order 1 lands after a
             // VOD platform with order 5.
-            return byId.Values.Where((MediaPlatformSummaryDto p) => p.totalCount > 0).OrderBy((MediaPlatformSummaryDto p) => ((p.movieCount + p.seriesCount > 0) ? 0 : 1)).ThenBy((MediaPlatformSummaryDto p) => p.sortOrder).ToList();
+            return byId.Values.Where(p => p.totalCount > 0).OrderBy(p => ((p.movieCount + p.seriesCount > 0) ? 0 : 1)).ThenBy(p => p.sortOrder).ToList();
         }
 
         // Genre display: normalizes Arabic and English labels while rejecting numeric-only buckets.

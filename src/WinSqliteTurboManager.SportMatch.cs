@@ -62,14 +62,14 @@ namespace RendaTia
             var ctrl = overlay.mediaControls.Where(c => c.targetType == "LIVE_CHANNEL")
                                             .GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase)
                                             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            var normalized = (pl.serverUrl ?? "").TrimEnd('/'); var user = Uri.EscapeDataString(pl.username ?? ""); var pass = Uri.EscapeDataString(pl.password ?? "");
+            var cleanBase = (pl.serverUrl ?? "").TrimEnd('/'); var user = Uri.EscapeDataString(pl.username ?? ""); var pass = Uri.EscapeDataString(pl.password ?? "");
             var format = string.IsNullOrWhiteSpace(pl.streamFormat) ? "ts" : pl.streamFormat.Trim().ToLowerInvariant();
             // A fallback suffix is used with the other container format: ".ts" when the playlist
             // format is m3u8, otherwise ".m3u8".
-            var liveBase = normalized + "/live/" + user + "/" + pass + "/"; var fmtSuffix = "." + format; var fallbackSuffix = format == "m3u8" ? ".ts" : ".m3u8";
+            var liveBase = cleanBase + "/live/" + user + "/" + pass + "/"; var fmtSuffix = "." + format; var fallbackSuffix = format == "m3u8" ? ".ts" : ".m3u8";
 
-            // MAIN RETURN VALUE — ordered by merit; Take(limit) truncates to N best.
-            // We also keep a stream-id dedupe dictionary so multi-reason hits merge.
+            // Name hits keyed by stream id, so a channel found for several reasons is kept once;
+            // the best of them get guide labels in step 4.
             var byId = new Dictionary<string, (LiveChannelEntity ch, int pri, string reason)>(StringComparer.OrdinalIgnoreCase);
 
             // 1) Name contains any token of the two squad tokens or the broadcaster alias.
@@ -94,7 +94,7 @@ namespace RendaTia
                 // plus an event-like category 880, a known channel alone 850, a broadcaster 680,
                 // one team alone 610. Rows scoring 0 are dropped, and a later row with the same
                 // stream id overwrites an earlier one.
-                lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, sql); if (st!=IntPtr.Zero){ try { for (int i=0;i<nameTokens.Count;i++) NativeSqlite.BindText(st, i+1, "%"+nameTokens[i]+"%"); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, normalized, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; var chName=(ch.name??"").ToLowerInvariant(); var chNorm=LangNormalizeTeam(ch.name??""); var catName=(ch.categoryName??"").ToLowerInvariant(); if(isF1 && (IsNonF1Motorsport(chName)||IsNonF1Motorsport(catName))) continue; bool hitH=homeVariants.Count>0 && homeVariants.Any(t=>chNorm.Contains(t)); bool hitA=awayVariants.Count>0 && awayVariants.Any(t=>chNorm.Contains(t)); bool hitK=knownNorm.Any(k=>chNorm==k||chNorm.Contains(k)||k.Contains(chNorm)); bool hitCat=catName.Contains("ppv")||catName.Contains("event")||catName.Contains("match")||catName.Contains("team")||catName.Contains("f1")||catName.Contains("nba")||catName.Contains("nfl")||catName.Contains("nhl")||catName.Contains("mlb"); int score=0; string reason="OFFICIAL TV"; if(hitH&&hitA){score=960;reason="MATCH STREAM";} else if(hitK&&(hitH||hitA||hitCat)) {score=920;reason="TEAM STREAM";} else if((hitH||hitA)&&hitCat) {score=880;reason="TEAM STREAM";} else if(hitK) {score=850;reason=isLiveMatch?"LIVE CH":"VERIFIED CH";} else if(broadcastNorm.Any(b=>chNorm==b||chNorm.Contains(b))) {score=680;reason="OFFICIAL TV";} else if(hitH||hitA) {score=610;reason="TEAM STREAM";} if(score>0) byId[ch.streamId]=(ch,score,reason); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
+                lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, sql); if (st!=IntPtr.Zero){ try { for (int i=0;i<nameTokens.Count;i++) NativeSqlite.BindText(st, i+1, "%"+nameTokens[i]+"%"); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, cleanBase, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; var chName=(ch.name??"").ToLowerInvariant(); var chNorm=LangNormalizeTeam(ch.name??""); var catName=(ch.categoryName??"").ToLowerInvariant(); if(isF1 && (IsNonF1Motorsport(chName)||IsNonF1Motorsport(catName))) continue; bool hitH=homeVariants.Count>0 && homeVariants.Any(t=>chNorm.Contains(t)); bool hitA=awayVariants.Count>0 && awayVariants.Any(t=>chNorm.Contains(t)); bool hitK=knownNorm.Any(k=>chNorm==k||chNorm.Contains(k)||k.Contains(chNorm)); bool hitCat=catName.Contains("ppv")||catName.Contains("event")||catName.Contains("match")||catName.Contains("team")||catName.Contains("f1")||catName.Contains("nba")||catName.Contains("nfl")||catName.Contains("nhl")||catName.Contains("mlb"); int score=0; string reason="OFFICIAL TV"; if(hitH&&hitA){score=960;reason="MATCH STREAM";} else if(hitK&&(hitH||hitA||hitCat)) {score=920;reason="TEAM STREAM";} else if((hitH||hitA)&&hitCat) {score=880;reason="TEAM STREAM";} else if(hitK) {score=850;reason=isLiveMatch?"LIVE CH":"VERIFIED CH";} else if(broadcastNorm.Any(b=>chNorm==b||chNorm.Contains(b))) {score=680;reason="OFFICIAL TV";} else if(hitH||hitA) {score=610;reason="TEAM STREAM";} if(score>0) byId[ch.streamId]=(ch,score,reason); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
             }
             // 2) Verified EPG ids are a strong signal.
             if (epgIds.Count > 0)
@@ -105,7 +105,7 @@ namespace RendaTia
                 // A channel found by verified EPG id is taken out of byId. Its EPG entry at 940
                 // (live) or 885 then wins over the name score, and step 4 never gives it a
                 // now/next label.
-                lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, sql); if (st!=IntPtr.Zero){ try { for (int i=0;i<epgIds.Count;i++) NativeSqlite.BindText(st, i+1, epgIds[i].ToLowerInvariant()); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, normalized, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; if(isF1 && (IsNonF1Motorsport(ch.name)||IsNonF1Motorsport(ch.categoryName))) continue; int matchPri=isLiveMatch? 940:885; string reasonTxt=isLiveMatch? "LIVE EPG" : "VERIFIED CH"; string progTxt=(!string.IsNullOrWhiteSpace(verifiedProgram))? verifiedProgram : (homeTeam+" vs "+awayTeam); string rangeTxt=isLiveMatch? "LIVE NOW" : ""; epgMatches.Add((matchPri, ch, reasonTxt, progTxt, rangeTxt)); byId.Remove(ch.streamId); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
+                lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, sql); if (st!=IntPtr.Zero){ try { for (int i=0;i<epgIds.Count;i++) NativeSqlite.BindText(st, i+1, epgIds[i].ToLowerInvariant()); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, cleanBase, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; if(isF1 && (IsNonF1Motorsport(ch.name)||IsNonF1Motorsport(ch.categoryName))) continue; int matchPri=isLiveMatch? 940:885; string reasonTxt=isLiveMatch? "LIVE EPG" : "VERIFIED CH"; string progTxt=(!string.IsNullOrWhiteSpace(verifiedProgram))? verifiedProgram : (homeTeam+" vs "+awayTeam); string rangeTxt=isLiveMatch? "LIVE NOW" : ""; epgMatches.Add((matchPri, ch, reasonTxt, progTxt, rangeTxt)); byId.Remove(ch.streamId); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
             }
 
             // 3) Scan EPG title table directly for programmes in the next six hours
@@ -119,8 +119,8 @@ namespace RendaTia
                 // The window covers programmes that overlap now through six hours ahead. Anything
                 // already ended or starting later is excluded by the SQL.
                 long winEnd = curEpoch + 6 * 3600;
-                var dayPattern = epgScanNames.Select(_ => "title LIKE ?");
-                var sql = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs WHERE endEpochSec > ? AND startEpochSec < ? AND (" + string.Join(" OR ", dayPattern) + ") ORDER BY startEpochSec ASC LIMIT 220";
+                var titlePatterns = epgScanNames.Select(_ => "title LIKE ?");
+                var sql = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs WHERE endEpochSec > ? AND startEpochSec < ? AND (" + string.Join(" OR ", titlePatterns) + ") ORDER BY startEpochSec ASC LIMIT 220";
                 var found = new Dictionary<string, (long startS, long endS, string titleClean, bool hasBoth)>(StringComparer.OrdinalIgnoreCase);
                 // Rows come ordered by start time, so the first programme seen per channel is
                 // kept. It is replaced only when a later title names both teams and the kept one
@@ -139,7 +139,7 @@ namespace RendaTia
                     // Priority comes from two things, whether the title names both teams and
                     // whether it is airing now: both and live 990, both and later 870, one and
                     // live 810, one and later 730.
-                    lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, chSql); if (st!=IntPtr.Zero){ try { for (int i=0;i<chIds.Count;i++) NativeSqlite.BindText(st, i+1, chIds[i]); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, normalized, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; if(!found.TryGetValue(ch.epgChannelId??"", out var m)) continue; bool nowish= m.startS<=curEpoch && m.endS>=curEpoch; int pri= m.hasBoth? (nowish?990:870) : (nowish?810:730); string reason= nowish?"LIVE EPG":"NEXT"; var range= DateTimeOffset.FromUnixTimeSeconds(m.startS).ToLocalTime().ToString("HH:mm") + " – " + DateTimeOffset.FromUnixTimeSeconds(m.endS).ToLocalTime().ToString("HH:mm"); epgMatches.Add((pri, ch, reason, m.titleClean, range)); byId.Remove(ch.streamId); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
+                    lock(opened.QueryLock){ var st = NativeSqlite.Prepare(opened.DbHandle, chSql); if (st!=IntPtr.Zero){ try { for (int i=0;i<chIds.Count;i++) NativeSqlite.BindText(st, i+1, chIds[i]); while (NativeSqlite.sqlite3_step(st)==NativeSqlite.SQLITE_ROW) { var streamId=NativeSqlite.ColString(st,0); var cat=NativeSqlite.ColString(st,4); if(string.IsNullOrEmpty(streamId)||hidden.Contains(streamId)) continue; if(allowed!=null && !allowed.Contains(cat)) continue; var ch=BuildLiveEntity(opened, pl.id, st, cleanBase, user, pass, liveBase, fmtSuffix, fallbackSuffix, overlay, ctrl, null); if(ch.isLocked) continue; if(!found.TryGetValue(ch.epgChannelId??"", out var m)) continue; bool nowish= m.startS<=curEpoch && m.endS>=curEpoch; int pri= m.hasBoth? (nowish?990:870) : (nowish?810:730); string reason= nowish?"LIVE EPG":"NEXT"; var range= DateTimeOffset.FromUnixTimeSeconds(m.startS).ToLocalTime().ToString("HH:mm") + " – " + DateTimeOffset.FromUnixTimeSeconds(m.endS).ToLocalTime().ToString("HH:mm"); epgMatches.Add((pri, ch, reason, m.titleClean, range)); byId.Remove(ch.streamId); } } finally { NativeSqlite.sqlite3_finalize(st); } } }
                 }
             }
 
@@ -155,10 +155,8 @@ namespace RendaTia
 
             // One channel can be added by several steps, so only its highest-priority entry is
             // kept before the overall ranking is cut to limit.
-            var ordered = epgMatches.GroupBy(h => h.ch.streamId, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderByDescending(x => x.pri).First()).OrderByDescending(x => x.pri).Take(limit)
+            return epgMatches.GroupBy(h => h.ch.streamId, StringComparer.OrdinalIgnoreCase).Select(g => g.OrderByDescending(x => x.pri).First()).OrderByDescending(x => x.pri).Take(limit)
                 .Select(x => new { x.ch, x.reason, x.prog, x.range, x.pri }).ToList<object>();
-
-            return ordered;
         }
 
         /// <summary>

@@ -168,7 +168,7 @@ namespace RendaTia {
         }
 
         public OpenedCatalogDb MountDbFile(string key, string dbFile) {
-            if (NativeSqlite.sqlite3_open_v2(NativeSqlite.ToUtf8Null(dbFile), out IntPtr db, NativeSqlite.SQLITE_OPEN_READONLY | NativeSqlite.SQLITE_OPEN_NOMUTEX, IntPtr.Zero) != 0)
+            if (NativeSqlite.sqlite3_open_v2(NativeSqlite.ToUtf8Null(dbFile), out IntPtr db, NativeSqlite.SQLITE_OPEN_READONLY | NativeSqlite.SQLITE_OPEN_NOMUTEX, IntPtr.Zero) != NativeSqlite.SQLITE_OK)
                 return null;
 
             // The file is opened read-only. The negative cache size is in KiB, so -16384 means 16
@@ -310,7 +310,7 @@ namespace RendaTia {
             long totalLen = -1; bool acceptsRanges = false;
             try {
                 using (var headReq = new HttpRequestMessage(HttpMethod.Head, url)) {
-                    headReq.Headers.TryAddWithoutValidation("User-Agent", "TiviMates");
+                    headReq.Headers.TryAddWithoutValidation("User-Agent", CloudAndIptvManager.DefaultIptvUserAgent);
                     headReq.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
                     using (var headResp = await _bulkHttp.SendAsync(headReq, HttpCompletionOption.ResponseHeadersRead)) {
                         if (headResp.IsSuccessStatusCode) {
@@ -343,7 +343,7 @@ namespace RendaTia {
                     tasks[idx] = Task.Run(async () => {
                         try {
                             using (var req = new HttpRequestMessage(HttpMethod.Get, url)) {
-                                req.Headers.TryAddWithoutValidation("User-Agent", "TiviMates");
+                                req.Headers.TryAddWithoutValidation("User-Agent", CloudAndIptvManager.DefaultIptvUserAgent);
                                 req.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
                                 req.Headers.Range = new RangeHeaderValue(start, end);
                                 using (var resp = await _bulkHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead)) {
@@ -391,7 +391,7 @@ namespace RendaTia {
             }
 
             using (var req = new HttpRequestMessage(HttpMethod.Get, url)) {
-                req.Headers.TryAddWithoutValidation("User-Agent", "TiviMates");
+                req.Headers.TryAddWithoutValidation("User-Agent", CloudAndIptvManager.DefaultIptvUserAgent);
                 req.Headers.TryAddWithoutValidation("Accept-Encoding", "identity");
                 using (var resp = await _bulkHttp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead)) {
                     if (!resp.IsSuccessStatusCode) return false;
@@ -411,9 +411,7 @@ namespace RendaTia {
             string tmpDb = destDb + ".building";
             if (File.Exists(tmpDb)) File.Delete(tmpDb);
 
-            const int SQLITE_OPEN_READWRITE = 0x00000002;
-            const int SQLITE_OPEN_CREATE = 0x00000004;
-            if (NativeSqlite.sqlite3_open_v2(NativeSqlite.ToUtf8Null(tmpDb), out IntPtr wdb, SQLITE_OPEN_READWRITE | SQLITE_OPEN_CREATE | NativeSqlite.SQLITE_OPEN_NOMUTEX, IntPtr.Zero) != 0)
+            if (NativeSqlite.sqlite3_open_v2(NativeSqlite.ToUtf8Null(tmpDb), out IntPtr wdb, NativeSqlite.SQLITE_OPEN_READWRITE | NativeSqlite.SQLITE_OPEN_CREATE | NativeSqlite.SQLITE_OPEN_NOMUTEX, IntPtr.Zero) != NativeSqlite.SQLITE_OK)
                 throw new InvalidOperationException("Failed to create local SQLite catalog.");
 
             try {
@@ -435,7 +433,7 @@ namespace RendaTia {
 
                 // The meta rows record schema version 3, the build time and the programme count,
                 // which MountDbFile reads back as EpgCount.
-                long builtAt = System.DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long builtAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 NativeSqlite.Exec(wdb, $"INSERT INTO meta VALUES ('schema_version','3'),('built_at','{builtAt}');");
                 var metaStmt = NativeSqlite.Prepare(wdb, "INSERT INTO meta VALUES ('epg_count',?)");
                 NativeSqlite.sqlite3_bind_int64(metaStmt, 1, epg.Count);
