@@ -902,7 +902,7 @@ namespace RendaTia
             return null;
         }
 
-        public async Task QueryContinueWatchingApiV3Async()
+        public async Task QueryContinueWatchingAsync()
         {
             var pl = ActivePlaylist;
             if (pl == null || pl.type == "DEMO") return;
@@ -1023,22 +1023,22 @@ namespace RendaTia
                         }
                     }
                     _ = RefreshXtreamAccountInfoAsync(pl);
-                    OpenedCatalogDb? mountedM3u = null;
+                    OpenedCatalogDb? mounted = null;
                     if (!string.IsNullOrEmpty(pl.serverCode))
                     {
-                        if (!forceRefresh) mountedM3u = Sqlite.GetOpened(pl);
-                        if (mountedM3u == null)
+                        if (!forceRefresh) mounted = Sqlite.GetOpened(pl);
+                        if (mounted == null)
                         {
                             var urls = BuildTurboDbUrls(pl.serverCode);
-                            mountedM3u = await Sqlite.DownloadAndMountTurboDbAsync(pl.serverCode, urls, msg => { SyncMessage = msg; StateRevision++; });
+                            mounted = await Sqlite.DownloadAndMountTurboDbAsync(pl.serverCode, urls, msg => { SyncMessage = msg; StateRevision++; });
                         }
-                        if (mountedM3u == null) mountedM3u = await TrySyncFastTsvToSqliteAsync(pl);
+                        if (mounted == null) mounted = await TrySyncFastTsvToSqliteAsync(pl);
                     }
                     else if (!string.IsNullOrWhiteSpace(pl.serverUrl))
                     {
                         if (!forceRefresh && !string.IsNullOrEmpty(pl.customTurboKey) && pl.customTurboKey.StartsWith("CUST_", StringComparison.OrdinalIgnoreCase))
-                            mountedM3u = Sqlite.GetOpened(pl);
-                        if (mountedM3u == null)
+                            mounted = Sqlite.GetOpened(pl);
+                        if (mounted == null)
                         {
                             var ctDict = preBuiltDirectTurbo;
                             if (ctDict == null)
@@ -1053,8 +1053,8 @@ namespace RendaTia
                                 if (!string.IsNullOrEmpty(ck))
                                 {
                                     var dl = BuildUserCustomTurboDbUrls(ck, ctDict);
-                                    mountedM3u = await Sqlite.DownloadAndMountTurboDbAsync(ck, dl, msg => { SyncMessage = msg; StateRevision++; });
-                                    if (mountedM3u != null)
+                                    mounted = await Sqlite.DownloadAndMountTurboDbAsync(ck, dl, msg => { SyncMessage = msg; StateRevision++; });
+                                    if (mounted != null)
                                     {
                                         string oldK = pl.customTurboKey; pl.customTurboKey = ck; pl.customTurboHash = Str(ctDict, "hash");
                                         long b = Long(ctDict, "builtAt"); pl.customTurboBuiltAt = b > 0 ? b : DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -1065,7 +1065,7 @@ namespace RendaTia
                             }
                         }
                     }
-                    if (mountedM3u == null) await SyncDirectXtreamToSqliteAsync(pl);
+                    if (mounted == null) await SyncDirectXtreamToSqliteAsync(pl);
                 }
                 var cnt = Sqlite.GetTotalCounts(pl); pl.channelCount = cnt.live; pl.vodCount = cnt.vod; pl.seriesCount = cnt.series; pl.lastSyncedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 SaveState();
@@ -1218,12 +1218,12 @@ namespace RendaTia
         private async Task<OpenedCatalogDb?> TrySyncFastTsvToSqliteAsync(PlaylistEntity pl)
         {
             string code = pl.serverCode.Trim().ToUpperInvariant(); SyncMessage = "Turbo Fast Sync…"; StateRevision++;
-            async Task<byte[]?> dn(string sec)
+            async Task<byte[]?> download(string sec)
             {
                 foreach (string ep in CloudEndpoints()) { try { using var resp = await BulkHttp.GetAsync(ep + "/api/v2/turbo/fast/" + Uri.EscapeDataString(code) + "?section=" + sec); if (!resp.IsSuccessStatusCode) continue; return await resp.Content.ReadAsByteArrayAsync(); } catch { } }
                 return null;
             }
-            var tB = dn("boot"); var tV = dn("vod"); var tS = dn("series"); var tE = dn("epg");
+            var tB = download("boot"); var tV = download("vod"); var tS = download("series"); var tE = download("epg");
             await Task.WhenAll(tB, tV, tS, tE);
             if (tB.Result == null || tB.Result.Length == 0) return null;
             var cats = new List<MediaCategoryEntity>(); var lives = new List<LiveChannelEntity>(); var vods = new List<VodMovieEntity>(); var srs = new List<SeriesEntity>(); var epgs = new List<EpgProgramEntity>();
@@ -1265,7 +1265,7 @@ namespace RendaTia
             string bs = NormalizeProviderUrl(pl.serverUrl).TrimEnd('/');
             string api = bs + "/player_api.php?username=" + Uri.EscapeDataString(pl.username) + "&password=" + Uri.EscapeDataString(pl.password);
             bool reached = false;
-            async Task<string> ld(string sfx)
+            async Task<string> load(string sfx)
             {
                 try
                 {
@@ -1279,12 +1279,12 @@ namespace RendaTia
                 }
             }
 
-            var tLC = ld("&action=get_live_categories");
-            var tVC = ld("&action=get_vod_categories");
-            var tSC = ld("&action=get_series_categories");
-            var tL = ld("&action=get_live_streams");
-            var tV = ld("&action=get_vod_streams");
-            var tS = ld("&action=get_series");
+            var tLC = load("&action=get_live_categories");
+            var tVC = load("&action=get_vod_categories");
+            var tSC = load("&action=get_series_categories");
+            var tL = load("&action=get_live_streams");
+            var tV = load("&action=get_vod_streams");
+            var tS = load("&action=get_series");
             await Task.WhenAll(tLC, tVC, tSC, tL, tV, tS);
             if (!reached) throw new InvalidOperationException("Provider did not answer: " + bs);
             var js = NewJson();
@@ -1293,24 +1293,24 @@ namespace RendaTia
             var vods = new List<VodMovieEntity>();
             var srs = new List<SeriesEntity>();
             var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-            void mc(string raw, string kind)
+            void addCategories(string raw, string kind)
             {
                 if (js.DeserializeObject(raw) is object[] a)
                 {
-                    int o = 0;
-                    foreach (var o2 in a.OfType<Dictionary<string, object>>())
+                    int order = 0;
+                    foreach (var row in a.OfType<Dictionary<string, object>>())
                     {
-                        string cid = Str(o2, "category_id");
-                        string cn = Str(o2, "category_name");
+                        string cid = Str(row, "category_id");
+                        string cn = Str(row, "category_name");
                         if (!string.IsNullOrEmpty(cid) && !string.IsNullOrEmpty(cn))
-                            cats.Add(new MediaCategoryEntity { kind = kind, categoryId = cid, name = cn, sortOrder = o++, isAdult = WinSqliteTurboManager.IsAdultText(cn) });
+                            cats.Add(new MediaCategoryEntity { kind = kind, categoryId = cid, name = cn, sortOrder = order++, isAdult = WinSqliteTurboManager.IsAdultText(cn) });
                     }
                 }
             }
 
-            mc(tLC.Result, "LIVE");
-            mc(tVC.Result, "VOD");
-            mc(tSC.Result, "SERIES");
+            addCategories(tLC.Result, "LIVE");
+            addCategories(tVC.Result, "VOD");
+            addCategories(tSC.Result, "SERIES");
             if (js.DeserializeObject(tL.Result) is object[] lArr)
             {
                 foreach (var o in lArr.OfType<Dictionary<string, object>>())
@@ -1498,11 +1498,11 @@ namespace RendaTia
             if (movie.isLocked || movie.isAdult) { movie.posterUrl = ""; movie.backdropUrl = ""; movie.clearLogoUrl = ""; return movie; }
             var ov = GetOverlay(pl.id);
             if (ov.enrichedMovies.TryGetValue(movie.streamId, out var enriched) && enriched.tmdbEnriched) { MergeMovieEnrichment(movie, enriched); return movie; }
-            foreach (string base_ in CloudEndpoints())
+            foreach (string apiBase in CloudEndpoints())
             {
                 try
                 {
-                    string url = $"{base_}/api/v2/tmdb/enrich?media_type=movie&title={Uri.EscapeDataString(movie.cleanTitle)}&year={Uri.EscapeDataString(movie.year ?? "")}&tmdb_id={movie.tmdbId ?? 0}";
+                    string url = $"{apiBase}/api/v2/tmdb/enrich?media_type=movie&title={Uri.EscapeDataString(movie.cleanTitle)}&year={Uri.EscapeDataString(movie.year ?? "")}&tmdb_id={movie.tmdbId ?? 0}";
                     string r = await ApiHttp.GetStringAsync(url);
                     if (NewJson().DeserializeObject(r) is Dictionary<string, object> d && Int(Str(d, "tmdbId", "id"), 0) > 0)
                     {
@@ -1525,11 +1525,11 @@ namespace RendaTia
             {
                 if (!ov.enrichedSeries.TryGetValue(series.seriesId, out _))
                 {
-                    foreach (string base_ in CloudEndpoints())
+                    foreach (string apiBase in CloudEndpoints())
                     {
                         try
                         {
-                            string url = $"{base_}/api/v2/tmdb/enrich?media_type=tv&title={Uri.EscapeDataString(series.cleanTitle)}&year={Uri.EscapeDataString(series.year ?? "")}&tmdb_id={series.tmdbId ?? 0}";
+                            string url = $"{apiBase}/api/v2/tmdb/enrich?media_type=tv&title={Uri.EscapeDataString(series.cleanTitle)}&year={Uri.EscapeDataString(series.year ?? "")}&tmdb_id={series.tmdbId ?? 0}";
                             string r = await ApiHttp.GetStringAsync(url);
                             if (NewJson().DeserializeObject(r) is Dictionary<string, object> d && Int(Str(d, "tmdbId", "id"), 0) > 0) { ApplyTmdbDictToSeries(series, d); lock (_saveLock) ov.enrichedSeries[series.seriesId] = series; SaveState(); break; }
                         }

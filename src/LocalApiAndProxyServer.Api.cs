@@ -102,8 +102,8 @@ namespace RendaTia
                     WriteJson(resp, new
                     {
                         stateRevision = _core.StateRevision,
-                        appVersion = "2.3.2",
-                        appVersionCode = 46,
+                        appVersion = CloudAndIptvManager.AppVersionName,
+                        appVersionCode = CloudAndIptvManager.AppVersionCode,
                         settings = _core.State.settings,
                         playlists = _core.State.playlists,
                         activePlaylist = pl,
@@ -133,7 +133,7 @@ namespace RendaTia
                     var episodeWatches = ov.episodeWatches.Where(ew => ew.watchProgressMs > 0 && ew.watchDurationMs > 0 && (double)ew.watchProgressMs / ew.watchDurationMs >= 0.02 && (double)ew.watchProgressMs / ew.watchDurationMs <= 0.95).OrderByDescending(ew => ew.lastWatchedAt).Take(16).ToList();
                     var forYou = _core.ComputeForYou(pl);
                     var platforms = _core.Sqlite.QueryMediaPlatforms(pl, ov);
-                    _ = Task.Run(async () => await _core.QueryContinueWatchingApiV3Async());
+                    _ = Task.Run(async () => await _core.QueryContinueWatchingAsync());
                     WriteJson(resp, new
                     {
                         topMovies = topMovies.Take(6).ToList(),
@@ -590,12 +590,12 @@ namespace RendaTia
                             string vName = CloudAndIptvManager.Str(dict, "windowsVersionName", "versionName");
                             string downloadUrl = CloudAndIptvManager.Str(dict, "windowsSetupUrl");
                             if (string.IsNullOrEmpty(downloadUrl)) downloadUrl = endpoint + "/download/LantaVan-Windows-Setup.exe";
-                            WriteJson(resp, new { upToDate = vCode <= 46, latestCode = vCode, latestVersion = vName, downloadUrl = downloadUrl });
+                            WriteJson(resp, new { upToDate = vCode <= CloudAndIptvManager.AppVersionCode, latestCode = vCode, latestVersion = vName, downloadUrl = downloadUrl });
                             return;
                         }
                         catch { }
                     }
-                    WriteJson(resp, new { upToDate = true, latestVersion = "2.3.2" });
+                    WriteJson(resp, new { upToDate = true, latestVersion = CloudAndIptvManager.AppVersionName });
                     return;
 
                 case "/api/open-browser":
@@ -616,11 +616,11 @@ namespace RendaTia
                                 string langOpts = "";
                                 if (!string.IsNullOrEmpty(audioLang) && audioLang != "auto") langOpts += " --audio-language=\"" + audioLang + "\"";
                                 if (!string.IsNullOrEmpty(subLang) && subLang != "auto" && subLang != "off") langOpts += " --sub-language=\"" + subLang + "\"";
-                                var psi = new System.Diagnostics.ProcessStartInfo();
+                                var psi = new ProcessStartInfo();
                                 psi.FileName = vlcExe;
-                                psi.Arguments = "--http-user-agent=\"TiviMates\"" + langOpts + " \"" + vUrl.Replace("\"", "%22") + "\"";
+                                psi.Arguments = "--http-user-agent=\"" + CloudAndIptvManager.DefaultIptvUserAgent + "\"" + langOpts + " \"" + vUrl.Replace("\"", "%22") + "\"";
                                 psi.UseShellExecute = false;
-                                System.Diagnostics.Process.Start(psi);
+                                Process.Start(psi);
                             } else if (vUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || vUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) {
                                 Process.Start(new ProcessStartInfo { FileName = vUrl, UseShellExecute = true });
                             }
@@ -798,7 +798,7 @@ namespace RendaTia
                     } else if (!string.IsNullOrEmpty(npUrl) && npUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !npUrl.StartsWith("http://127.0.0.1:")) {
                         // Remote streams go through the local proxy
                         bool isM3U8 = npUrl.IndexOf(".m3u8", StringComparison.OrdinalIgnoreCase) >= 0;
-                        mappedUrl = BaseUrl + (isM3U8 ? "/proxy/hls" : "/proxy/stream") + "?url=" + Uri.EscapeDataString(npUrl) + "&ua=TiviMates";
+                        mappedUrl = BaseUrl + (isM3U8 ? "/proxy/hls" : "/proxy/stream") + "?url=" + Uri.EscapeDataString(npUrl) + "&ua=" + CloudAndIptvManager.DefaultIptvUserAgent;
                     }
 
                     NativePlayerRequested?.Invoke(npOp, mappedUrl, npTitle, npSub, npIsLive, npStartMs);

@@ -19,7 +19,7 @@ namespace RendaTia
 
             var target = QueryParam(req, "url");
             var ua = QueryParam(req, "ua");
-            if (string.IsNullOrEmpty(ua)) ua = "TiviMates";
+            if (string.IsNullOrEmpty(ua)) ua = CloudAndIptvManager.DefaultIptvUserAgent;
 
             var ffmpeg = WindowsEngineCapabilities.FindFfmpegPath();
             if (string.IsNullOrWhiteSpace(target) || string.IsNullOrEmpty(ffmpeg))
@@ -92,7 +92,7 @@ namespace RendaTia
             // Optional stream-slot key. Present only on preview/secondary tiles: the previous
             // stream with the same key is aborted the moment this request arrives.
             var slot = QueryParam(req, "slot");
-            if (string.IsNullOrEmpty(ua)) ua = "TiviMates";
+            if (string.IsNullOrEmpty(ua)) ua = CloudAndIptvManager.DefaultIptvUserAgent;
 
             if (string.IsNullOrWhiteSpace(target))
             {

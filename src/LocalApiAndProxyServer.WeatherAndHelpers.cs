@@ -95,13 +95,13 @@ namespace RendaTia
                                 int take = Math.Min(4, Math.Min(times.Count, Math.Min(maxT.Count, minT.Count)));
                                 for (int i = 0; i < take; i++)
                                 {
-                                    double dm = 0, dn2 = 0;
-                                    double.TryParse(Convert.ToString(maxT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dm);
-                                    double.TryParse(Convert.ToString(minT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dn2);
+                                    double dayMax = 0, dayMin = 0;
+                                    double.TryParse(Convert.ToString(maxT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dayMax);
+                                    double.TryParse(Convert.ToString(minT[i], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out dayMin);
                                     // A missing or unparsable daily code becomes 0, which labels
                                     // the day as clear sky.
                                     int dc = codes != null && i < codes.Count && int.TryParse(Convert.ToString(codes[i]), out var p) ? p : 0;
-                                    daysArr.Add(new { date = Convert.ToString(times[i]) ?? "", code = dc, hi = dm, lo = dn2 });
+                                    daysArr.Add(new { date = Convert.ToString(times[i]) ?? "", code = dc, hi = dayMax, lo = dayMin });
                                 }
                             }
                         }
@@ -164,12 +164,12 @@ namespace RendaTia
         internal static List<string> GetStringListFromPayload(Dictionary<string, object> d, string key)
         {
             var list = new List<string>();
-            object val2;
-            if (d == null || !d.TryGetValue(key, out val2)) return list;
-            var enumerable = val2 as System.Collections.IEnumerable;
+            object value;
+            if (d == null || !d.TryGetValue(key, out value)) return list;
+            var enumerable = value as System.Collections.IEnumerable;
             // A string is itself enumerable, so it is rejected here to avoid splitting it into
             // single characters.
-            if (enumerable == null || val2 is string) return list;
+            if (enumerable == null || value is string) return list;
             foreach (var item in enumerable)
             {
                 var s = Convert.ToString(item);

@@ -108,7 +108,7 @@ namespace RendaTia
             var ua = QueryParam(req, "ua");
             var reference = QueryParam(req, "ref");
             var slot = QueryParam(req, "slot");
-            if (string.IsNullOrEmpty(ua)) ua = "TiviMates";
+            if (string.IsNullOrEmpty(ua)) ua = CloudAndIptvManager.DefaultIptvUserAgent;
             if (string.IsNullOrWhiteSpace(target)) { resp.StatusCode = 400; resp.Close(); return; }
 
             using var cts = !string.IsNullOrWhiteSpace(slot) ? BeginSlotStream(slot) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);

@@ -15,8 +15,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Diagnostics;
 using System.Web.Script.Serialization;
-using System.Drawing;
-using Drawing = System.Drawing;
 
 namespace RendaTia
 {
@@ -213,7 +211,7 @@ namespace RendaTia
                 _resBadgeLbl.Text = videoHeight >= 2160 ? "4K UHD" : videoHeight >= 1080 ? "1080p FHD" : videoHeight >= 720 ? "720p HD" : "WMF HW";
                 // Duration is only known once the media opens, so slider enablement is decided
                 // here rather than in Play.
-                _timelineVisibilityUpdate();
+                UpdateTimelineVisibility();
             };
             _media.BufferingStarted += (_, _) => { _bufferingPill.Visibility = Visibility.Visible; };
             _media.BufferingEnded += (_, _) => { _bufferingPill.Visibility = Visibility.Collapsed; };
@@ -248,7 +246,7 @@ namespace RendaTia
         /// Disables the slider for live streams and anything two seconds or shorter; for live it
         /// also swaps the time labels, which UpdateTimeline then leaves alone.
         /// </summary>
-        private void _timelineVisibilityUpdate()
+        private void UpdateTimelineVisibility()
         {
             bool showSlider = !_isLive && _media.NaturalDuration.HasTimeSpan && _media.NaturalDuration.TimeSpan.TotalSeconds > 2;
             _seekSlider.IsEnabled = showSlider;
