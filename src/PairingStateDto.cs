@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace RendaTia
 {

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace RendaTia
 {

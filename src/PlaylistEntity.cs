@@ -1,8 +1,5 @@
 namespace RendaTia
 {
-    using System;
-    
-    
     /// <summary>
     /// A configured source; type defaults to "XTREAM", and the URL, credential and m3u fields apply
     /// according to that type.

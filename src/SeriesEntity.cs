@@ -1,9 +1,6 @@
 namespace RendaTia
 {
-    using System;
     using System.Collections.Generic;
-    
-    
     /// <summary>
     /// A series title, shaped like VodMovieEntity but without a stream or progress of its own;
     /// episodes are kept separately.

@@ -1,9 +1,6 @@
 namespace RendaTia
 {
-    using System;
     using System.Collections.Generic;
-    
-    
     /// <summary>
     /// A movie title; the TMDB fields are filled in when tmdbEnriched is set.
     /// </summary>

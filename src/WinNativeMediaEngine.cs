@@ -1,20 +1,9 @@
 using System;
-using System.Linq;
-using System.Runtime.InteropServices;
-using System.IO;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using System.Windows.Interop;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using System.Diagnostics;
-using System.Web.Script.Serialization;
 
 namespace RendaTia
 {
