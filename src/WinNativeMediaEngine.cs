@@ -14,19 +14,19 @@ namespace RendaTia
     /// </summary>
     public class WinNativeMediaEngine
     {
-        private readonly System.Windows.Controls.Grid _root;
-        private readonly System.Windows.Controls.MediaElement _media;
-        private readonly System.Windows.Controls.Border _topOsd;
-        private readonly System.Windows.Controls.Border _bottomOsd;
-        private readonly System.Windows.Controls.TextBlock _titleLbl;
-        private readonly System.Windows.Controls.TextBlock _subLbl;
-        private readonly System.Windows.Controls.TextBlock _resBadgeLbl;
-        private readonly System.Windows.Controls.TextBlock _timePosLbl;
-        private readonly System.Windows.Controls.TextBlock _timeRemLbl;
-        private readonly System.Windows.Controls.Slider _seekSlider;
-        private readonly System.Windows.Controls.TextBlock _playBtnIcon;
-        private readonly System.Windows.Controls.TextBlock _aspectLbl;
-        private readonly System.Windows.Controls.Border _bufferingPill;
+        private readonly Grid _root;
+        private readonly MediaElement _media;
+        private readonly Border _topOsd;
+        private readonly Border _bottomOsd;
+        private readonly TextBlock _titleLbl;
+        private readonly TextBlock _subLbl;
+        private readonly TextBlock _resBadgeLbl;
+        private readonly TextBlock _timePosLbl;
+        private readonly TextBlock _timeRemLbl;
+        private readonly Slider _seekSlider;
+        private readonly TextBlock _playBtnIcon;
+        private readonly TextBlock _aspectLbl;
+        private readonly Border _bufferingPill;
         private readonly DispatcherTimer _tickTimer;
         private readonly DispatcherTimer _osdHideTimer;
         private bool _isDraggingSeek;
@@ -39,7 +39,7 @@ namespace RendaTia
         private readonly string[] _aspects = { "FIT", "FILL", "ZOOM", "16:9", "4:3" };
         private int _aspectIdx;
 
-        public System.Windows.Controls.Grid RootLayer => _root;
+        public Grid RootLayer => _root;
         public bool IsActive { get; private set; }
         public event Action ClosedByUser;
         public event Action SwitchToTurboRequested;
@@ -47,44 +47,44 @@ namespace RendaTia
 
         public WinNativeMediaEngine()
         {
-            var bgBlack = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 0, 0));
-            var bgDark = new SolidColorBrush(System.Windows.Media.Color.FromArgb(226, 10, 20, 27));
-            var borderCyan = new SolidColorBrush(System.Windows.Media.Color.FromArgb(72, 103, 232, 249));
-            var textCyan = new SolidColorBrush(System.Windows.Media.Color.FromRgb(103, 232, 249));
-            var textWhite = new SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 250, 252));
-            var textMuted = new SolidColorBrush(System.Windows.Media.Color.FromRgb(148, 163, 184));
-            var textNavy = new SolidColorBrush(System.Windows.Media.Color.FromRgb(4, 20, 25));
+            var bgBlack = new SolidColorBrush(Color.FromRgb(0, 0, 0));
+            var bgDark = new SolidColorBrush(Color.FromArgb(226, 10, 20, 27));
+            var borderCyan = new SolidColorBrush(Color.FromArgb(72, 103, 232, 249));
+            var textCyan = new SolidColorBrush(Color.FromRgb(103, 232, 249));
+            var textWhite = new SolidColorBrush(Color.FromRgb(248, 250, 252));
+            var textMuted = new SolidColorBrush(Color.FromRgb(148, 163, 184));
+            var textNavy = new SolidColorBrush(Color.FromRgb(4, 20, 25));
 
-            _root = new System.Windows.Controls.Grid { Background = bgBlack, Visibility = Visibility.Collapsed, Focusable = true };
+            _root = new Grid { Background = bgBlack, Visibility = Visibility.Collapsed, Focusable = true };
             // Manual LoadedBehavior is required for the explicit Play, Pause and Stop calls below
             // to take effect; Close on unload frees the stream when the layer leaves the tree.
-            _media = new System.Windows.Controls.MediaElement { LoadedBehavior = System.Windows.Controls.MediaState.Manual, UnloadedBehavior = System.Windows.Controls.MediaState.Close, Stretch = System.Windows.Media.Stretch.Uniform, Volume = 1.0, ScrubbingEnabled = true };
+            _media = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Stretch = Stretch.Uniform, Volume = 1.0, ScrubbingEnabled = true };
             _root.Children.Add(_media);
 
-            _bufferingPill = new System.Windows.Controls.Border { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Background = bgDark, BorderBrush = borderCyan, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(20), Padding = new Thickness(22, 13, 22, 13), Visibility = Visibility.Collapsed };
-            _bufferingPill.Child = new System.Windows.Controls.TextBlock { Text = "Windows Media Foundation Locking Hardware Signal…", Foreground = textWhite, FontSize = 14, FontWeight = FontWeights.SemiBold };
+            _bufferingPill = new Border { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Background = bgDark, BorderBrush = borderCyan, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(20), Padding = new Thickness(22, 13, 22, 13), Visibility = Visibility.Collapsed };
+            _bufferingPill.Child = new TextBlock { Text = "Windows Media Foundation Locking Hardware Signal…", Foreground = textWhite, FontSize = 14, FontWeight = FontWeights.SemiBold };
             _root.Children.Add(_bufferingPill);
 
             // TOP OSD
-            _topOsd = new System.Windows.Controls.Border
+            _topOsd = new Border
             {
-                VerticalAlignment = System.Windows.VerticalAlignment.Top,
-                Background = new LinearGradientBrush(System.Windows.Media.Color.FromArgb(235, 8, 15, 22), System.Windows.Media.Color.FromArgb(0, 8, 15, 22), 90),
+                VerticalAlignment = VerticalAlignment.Top,
+                Background = new LinearGradientBrush(Color.FromArgb(235, 8, 15, 22), Color.FromArgb(0, 8, 15, 22), 90),
                 Padding = new Thickness(24, 18, 24, 28)
             };
             var topDock = new DockPanel();
             
             var backBtn = CreateCircleBtn("←", bgDark, borderCyan, textWhite, () => StopAndNotify());
             backBtn.Margin = new Thickness(0, 0, 14, 0);
-            DockPanel.SetDock(backBtn, System.Windows.Controls.Dock.Left);
+            DockPanel.SetDock(backBtn, Dock.Left);
             topDock.Children.Add(backBtn);
 
-            var rightInfo = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            DockPanel.SetDock(rightInfo, System.Windows.Controls.Dock.Right);
+            var rightInfo = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(rightInfo, Dock.Right);
             
-            _resBadgeLbl = new System.Windows.Controls.TextBlock { Text = "WMF EVR", Foreground = textCyan, FontSize = 11.5, FontWeight = FontWeights.ExtraBold };
+            _resBadgeLbl = new TextBlock { Text = "WMF EVR", Foreground = textCyan, FontSize = 11.5, FontWeight = FontWeights.ExtraBold };
             rightInfo.Children.Add(WrapChip(_resBadgeLbl, bgDark, borderCyan));
-            var hwBadge = WrapChip(new System.Windows.Controls.TextBlock { Text = "Windows Media Foundation", Foreground = textWhite, FontSize = 11.5, FontWeight = FontWeights.Bold }, bgDark, borderCyan);
+            var hwBadge = WrapChip(new TextBlock { Text = "Windows Media Foundation", Foreground = textWhite, FontSize = 11.5, FontWeight = FontWeights.Bold }, bgDark, borderCyan);
             hwBadge.Margin = new Thickness(8, 0, 8, 0);
             rightInfo.Children.Add(hwBadge);
             
@@ -92,9 +92,9 @@ namespace RendaTia
             rightInfo.Children.Add(fsBtn);
             topDock.Children.Add(rightInfo);
 
-            var centerTitleStack = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            _titleLbl = new System.Windows.Controls.TextBlock { Text = "Stream", Foreground = textWhite, FontSize = 18, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis };
-            _subLbl = new System.Windows.Controls.TextBlock { Text = "Windows Native Hardware Pipeline", Foreground = textMuted, FontSize = 12.5, Margin = new Thickness(0, 2, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
+            var centerTitleStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            _titleLbl = new TextBlock { Text = "Stream", Foreground = textWhite, FontSize = 18, FontWeight = FontWeights.Bold, TextTrimming = TextTrimming.CharacterEllipsis };
+            _subLbl = new TextBlock { Text = "Windows Native Hardware Pipeline", Foreground = textMuted, FontSize = 12.5, Margin = new Thickness(0, 2, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis };
             centerTitleStack.Children.Add(_titleLbl);
             centerTitleStack.Children.Add(_subLbl);
             topDock.Children.Add(centerTitleStack);
@@ -103,9 +103,9 @@ namespace RendaTia
             _root.Children.Add(_topOsd);
 
             // BOTTOM OSD
-            _bottomOsd = new System.Windows.Controls.Border
+            _bottomOsd = new Border
             {
-                VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
+                VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(24, 0, 24, 18),
                 Background = bgDark,
                 BorderBrush = borderCyan,
@@ -114,15 +114,15 @@ namespace RendaTia
                 Padding = new Thickness(20, 14, 20, 14)
             };
 
-            var bottomStack = new System.Windows.Controls.StackPanel();
+            var bottomStack = new StackPanel();
             
-            var progressGrid = new System.Windows.Controls.Grid { Margin = new Thickness(0, 0, 0, 10) };
-            progressGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
-            progressGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            progressGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+            var progressGrid = new Grid { Margin = new Thickness(0, 0, 0, 10) };
+            progressGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            progressGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            progressGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             
-            _timePosLbl = new System.Windows.Controls.TextBlock { Text = "00:00", Foreground = textWhite, FontSize = 12, FontWeight = FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
-            _seekSlider = new System.Windows.Controls.Slider { Minimum = 0, Maximum = 1000, Value = 0, VerticalAlignment = System.Windows.VerticalAlignment.Center, Cursor = System.Windows.Input.Cursors.Hand };
+            _timePosLbl = new TextBlock { Text = "00:00", Foreground = textWhite, FontSize = 12, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+            _seekSlider = new Slider { Minimum = 0, Maximum = 1000, Value = 0, VerticalAlignment = VerticalAlignment.Center, Cursor = Cursors.Hand };
             // Set on press so UpdateTimeline stops overwriting the slider value while the user
             // drags it.
             _seekSlider.PreviewMouseLeftButtonDown += (_, _) => { _isDraggingSeek = true; };
@@ -141,11 +141,11 @@ namespace RendaTia
                 _isDraggingSeek = false;
                 PokeOsd();
             };
-            _timeRemLbl = new System.Windows.Controls.TextBlock { Text = "-00:00", Foreground = textMuted, FontSize = 12, FontWeight = FontWeights.Medium, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+            _timeRemLbl = new TextBlock { Text = "-00:00", Foreground = textMuted, FontSize = 12, FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
 
-            System.Windows.Controls.Grid.SetColumn(_timePosLbl, 0);
-            System.Windows.Controls.Grid.SetColumn(_seekSlider, 1);
-            System.Windows.Controls.Grid.SetColumn(_timeRemLbl, 2);
+            Grid.SetColumn(_timePosLbl, 0);
+            Grid.SetColumn(_seekSlider, 1);
+            Grid.SetColumn(_timeRemLbl, 2);
             progressGrid.Children.Add(_timePosLbl);
             progressGrid.Children.Add(_seekSlider);
             progressGrid.Children.Add(_timeRemLbl);
@@ -153,17 +153,17 @@ namespace RendaTia
 
             var controlsDock = new DockPanel();
             
-            var leftControls = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var leftControls = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             var seekBack = CreateCircleBtn("⟲", bgDark, borderCyan, textWhite, () => SeekRelative(-10));
             seekBack.Margin = new Thickness(0, 0, 10, 0);
             leftControls.Children.Add(seekBack);
 
-            _playBtnIcon = new System.Windows.Controls.TextBlock { Text = "❚❚", Foreground = textNavy, FontSize = 15, FontWeight = FontWeights.Black, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            var playBtn = new System.Windows.Controls.Border
+            _playBtnIcon = new TextBlock { Text = "❚❚", Foreground = textNavy, FontSize = 15, FontWeight = FontWeights.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+            var playBtn = new Border
             {
                 Width = 64, Height = 42, CornerRadius = new CornerRadius(21),
-                Background = new LinearGradientBrush(System.Windows.Media.Color.FromRgb(103, 232, 249), System.Windows.Media.Color.FromRgb(6, 182, 212), 0),
-                Cursor = System.Windows.Input.Cursors.Hand, Margin = new Thickness(0, 0, 10, 0),
+                Background = new LinearGradientBrush(Color.FromRgb(103, 232, 249), Color.FromRgb(6, 182, 212), 0),
+                Cursor = Cursors.Hand, Margin = new Thickness(0, 0, 10, 0),
                 Child = _playBtnIcon
             };
             playBtn.MouseLeftButtonUp += (_, _) => TogglePlayPause();
@@ -172,17 +172,17 @@ namespace RendaTia
 
             var seekFwd = CreateCircleBtn("⟳", bgDark, borderCyan, textWhite, () => SeekRelative(10));
             leftControls.Children.Add(seekFwd);
-            DockPanel.SetDock(leftControls, System.Windows.Controls.Dock.Left);
+            DockPanel.SetDock(leftControls, Dock.Left);
             controlsDock.Children.Add(leftControls);
 
-            var rightControls = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var rightControls = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
             
-            _aspectLbl = new System.Windows.Controls.TextBlock { Text = "Aspect: FIT", Foreground = textWhite, FontSize = 12, FontWeight = FontWeights.Bold };
+            _aspectLbl = new TextBlock { Text = "Aspect: FIT", Foreground = textWhite, FontSize = 12, FontWeight = FontWeights.Bold };
             var aspectBtn = WrapPillBtn(_aspectLbl, bgDark, borderCyan, CycleAspect);
             aspectBtn.Margin = new Thickness(0, 0, 8, 0);
             rightControls.Children.Add(aspectBtn);
 
-            var turboBtn = WrapPillBtn(new System.Windows.Controls.TextBlock { Text = "⚡ Switch to Direct3D11 Turbo", Foreground = textCyan, FontSize = 12, FontWeight = FontWeights.ExtraBold }, 
+            var turboBtn = WrapPillBtn(new TextBlock { Text = "⚡ Switch to Direct3D11 Turbo", Foreground = textCyan, FontSize = 12, FontWeight = FontWeights.ExtraBold }, 
                 bgDark, borderCyan, () => { StopSilent(); SwitchToTurboRequested?.Invoke(); });
             rightControls.Children.Add(turboBtn);
             controlsDock.Children.Add(rightControls);
@@ -346,25 +346,25 @@ namespace RendaTia
             _aspectLbl.Text = "Aspect: " + mode;
 
             // Reset each time so the 4:3 squeeze does not carry over into other modes.
-            _media.LayoutTransform = System.Windows.Media.Transform.Identity;
+            _media.LayoutTransform = Transform.Identity;
             // "16:9" uses plain Fill, so it stretches to the window shape, the same as FILL.
             if (mode == "FILL" || mode == "16:9")
             {
-                _media.Stretch = System.Windows.Media.Stretch.Fill;
+                _media.Stretch = Stretch.Fill;
             }
             else if (mode == "ZOOM")
             {
-                _media.Stretch = System.Windows.Media.Stretch.UniformToFill;
+                _media.Stretch = Stretch.UniformToFill;
             }
             else if (mode == "4:3")
             {
-                _media.Stretch = System.Windows.Media.Stretch.Uniform;
+                _media.Stretch = Stretch.Uniform;
                 // Narrows the video to 75% width; 0.75 is the 4:3/16:9 width ratio (12/16).
-                _media.LayoutTransform = new System.Windows.Media.ScaleTransform(0.75, 1.0);
+                _media.LayoutTransform = new ScaleTransform(0.75, 1.0);
             }
             else
             {
-                _media.Stretch = System.Windows.Media.Stretch.Uniform;
+                _media.Stretch = Stretch.Uniform;
             }
             PokeOsd();
         }
@@ -407,10 +407,10 @@ namespace RendaTia
             return h > 0 ? $"{h}:{m:D2}:{ss:D2}" : $"{m:D2}:{ss:D2}";
         }
 
-        private static System.Windows.Controls.Border CreateCircleBtn(string txt, System.Windows.Media.Brush bg, System.Windows.Media.Brush border, System.Windows.Media.Brush fg, Action onClick)
+        private static Border CreateCircleBtn(string txt, Brush bg, Brush border, Brush fg, Action onClick)
         {
-            var b = new System.Windows.Controls.Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(21), Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
-            b.Child = new System.Windows.Controls.TextBlock { Text = txt, Foreground = fg, FontSize = 16, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var b = new Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(21), Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), Cursor = Cursors.Hand };
+            b.Child = new TextBlock { Text = txt, Foreground = fg, FontSize = 16, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
             b.MouseLeftButtonUp += (_, _) => onClick?.Invoke();
             // Presses end at the button, so a quick second click never reaches the root's
             // double-click fullscreen toggle.
@@ -418,14 +418,14 @@ namespace RendaTia
             return b;
         }
 
-        private static System.Windows.Controls.Border WrapChip(System.Windows.UIElement child, System.Windows.Media.Brush bg, System.Windows.Media.Brush border)
+        private static Border WrapChip(UIElement child, Brush bg, Brush border)
         {
-            return new System.Windows.Controls.Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(11, 5, 11, 5), Child = child };
+            return new Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(11, 5, 11, 5), Child = child };
         }
 
-        private static System.Windows.Controls.Border WrapPillBtn(System.Windows.UIElement child, System.Windows.Media.Brush bg, System.Windows.Media.Brush border, Action onClick)
+        private static Border WrapPillBtn(UIElement child, Brush bg, Brush border, Action onClick)
         {
-            var b = new System.Windows.Controls.Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(14, 8, 14, 8), Cursor = System.Windows.Input.Cursors.Hand, Child = child };
+            var b = new Border { Background = bg, BorderBrush = border, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(999), Padding = new Thickness(14, 8, 14, 8), Cursor = Cursors.Hand, Child = child };
             b.MouseLeftButtonUp += (_, _) => onClick?.Invoke();
             b.MouseLeftButtonDown += (_, e) => e.Handled = true;
             return b;
