@@ -40,14 +40,14 @@ namespace RendaTia
         private System.Threading.Timer _heartbeatTimer;
         private readonly HashSet<string> _ackedPairCmds = new HashSet<string>(StringComparer.Ordinal);
         private long _revBacking = 1L;
-        public void BumpRevision() { System.Threading.Interlocked.Increment(ref UnsafeRevisionRef()); }
-        private ref long UnsafeRevisionRef() { StateRevision = Math.Max(StateRevision + 1, System.Threading.Interlocked.Increment(ref _revBacking)); return ref _revBacking; }
+        public void BumpRevision() { Interlocked.Increment(ref UnsafeRevisionRef()); }
+        private ref long UnsafeRevisionRef() { StateRevision = Math.Max(StateRevision + 1, Interlocked.Increment(ref _revBacking)); return ref _revBacking; }
 
         private readonly ConcurrentDictionary<string, (long exp, List<EpgProgramEntity> rows)> _cloudEpgCache = new ConcurrentDictionary<string, (long, List<EpgProgramEntity>)>(StringComparer.OrdinalIgnoreCase);
         public CloudAndIptvManager()
         {
-            System.Net.ServicePointManager.DefaultConnectionLimit = 64;
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.DefaultConnectionLimit = 64;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             AppDataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LantaVan");
             Directory.CreateDirectory(AppDataRoot);
             var apiHandler = new HttpClientHandler
@@ -1237,7 +1237,7 @@ namespace RendaTia
         internal static StreamReader OpenPayloadReader(byte[] b)
         {
             var ms = new MemoryStream(b);
-            System.IO.Stream s = ms;
+            Stream s = ms;
             if (b.Length >= 2 && b[0] == 0x1f && b[1] == 0x8b) s = new System.IO.Compression.GZipStream(ms, System.IO.Compression.CompressionMode.Decompress);
             return new StreamReader(s, Encoding.UTF8);
         }

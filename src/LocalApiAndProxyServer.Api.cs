@@ -138,10 +138,10 @@ namespace RendaTia
                         continueMovies,
                         episodeResumeRows = episodeWatches,
                         mediaControls,
-                        forYouMovies = forYou.Item1,
-                        forYouReason = forYou.Item2,
-                        forYouSeries = forYou.Item3,
-                        forYouSeriesReason = forYou.Item4,
+                        forYouMovies = forYou.forYouMovies,
+                        forYouReason = forYou.reason,
+                        forYouSeries = forYou.forYouSeries,
+                        forYouSeriesReason = forYou.seriesReason,
                         liveChannels,
                         favoriteMovies,
                         favoriteSeries,
@@ -282,8 +282,8 @@ namespace RendaTia
                     if (series == null) { WriteJson(resp, new { error = "Not found" }); return; }
                     var seriesDetail = await _core.FetchSeriesDetailAsync(pl, series);
                     var seasonsDict = new Dictionary<string, List<EpisodeItemDto>>();
-                    if (seriesDetail.Item3 != null) foreach (var kv in seriesDetail.Item3.OrderBy(k => k.Key)) seasonsDict[kv.Key.ToString(CultureInfo.InvariantCulture)] = kv.Value ?? new List<EpisodeItemDto>();
-                    WriteJson(resp, new { series = seriesDetail.Item1, seasons = seriesDetail.Item2, episodesBySeason = seasonsDict });
+                    if (seriesDetail.epMap != null) foreach (var kv in seriesDetail.epMap.OrderBy(k => k.Key)) seasonsDict[kv.Key.ToString(CultureInfo.InvariantCulture)] = kv.Value ?? new List<EpisodeItemDto>();
+                    WriteJson(resp, new { series = seriesDetail.series, seasons = seriesDetail.seasons, episodesBySeason = seasonsDict });
                     return;
 
                 case "/api/search":
@@ -304,7 +304,7 @@ namespace RendaTia
                     var linkParams = await ReadBodyDictAsync(req);
                     string linkKey = CloudAndIptvManager.Str(linkParams, "key");
                     var linkRes = await _core.LinkDeviceByKeyAsync(linkKey);
-                    WriteJson(resp, new { ok = linkRes.Item1, message = linkRes.Item2 }); return;
+                    WriteJson(resp, new { ok = linkRes.ok, message = linkRes.msg }); return;
 
                 case "/api/playlist/action":
                     var actParams = await ReadBodyDictAsync(req);
@@ -428,7 +428,7 @@ namespace RendaTia
                         if (sr != null)
                         {
                             var detail = await _core.FetchSeriesDetailAsync(pl, sr);
-                            var eps = dlSeason > 0 && detail.Item3.TryGetValue(dlSeason, out var sess) ? sess : detail.Item3.Values.SelectMany(l => l).ToList();
+                            var eps = dlSeason > 0 && detail.epMap.TryGetValue(dlSeason, out var sess) ? sess : detail.epMap.Values.SelectMany(l => l).ToList();
                             eps = eps.Take(60).ToList();
                             downloadCount = eps.Count;
                             string sFolder = Path.Combine(dlRoot, "Series", SanitizeDownloadComponent(string.IsNullOrEmpty(sr.cleanTitle) ? sr.name : sr.cleanTitle, "Media"));
@@ -440,7 +440,7 @@ namespace RendaTia
                         var srs = _core.Sqlite.QuerySeries(pl, ov, dlTargetId, "", "FEATURED", 10).Where(x => !x.isAdult).Take(8).ToList();
                         downloadCount = srs.Count;
                         string scFolder = Path.Combine(dlRoot, "Series", SanitizeDownloadComponent(dlTitle, "SeriesCategory"));
-                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { try { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.Item3.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SanitizeDownloadComponent(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SanitizeDownloadComponent(ep.title, "Ep") + "." + ext))) await s.CopyToAsync(f); } } catch { } } });
+                        _ = Task.Run(async () => { Directory.CreateDirectory(scFolder); foreach (var sr in srs) { try { var detail = await _core.FetchSeriesDetailAsync(pl, sr); var firstAvail = detail.epMap.OrderBy(k => k.Key).Select(k => k.Value).FirstOrDefault(l => l != null && l.Count > 0); if (firstAvail != null) { var ep = firstAvail.First(); string ext = string.IsNullOrEmpty(ep.containerExtension) ? "mp4" : ep.containerExtension; string folder = Path.Combine(scFolder, SanitizeDownloadComponent(sr.cleanTitle, "Series")); Directory.CreateDirectory(folder); using (var s = await _core.IptvStreamHttp.GetStreamAsync(PlayerUrlEvaluator.EpisodeStreamUrl(pl, ep.id, ext))) using (var f = File.Create(Path.Combine(folder, SanitizeDownloadComponent(ep.title, "Ep") + "." + ext))) await s.CopyToAsync(f); } } catch { } } });
                     }
                     WriteJson(resp, new { ok = downloadCount > 0, message = downloadCount, directory = dlRoot }); return;
 
