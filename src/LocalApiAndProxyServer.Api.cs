@@ -672,16 +672,16 @@ namespace RendaTia
 
                 case "/api/sport-match-channels":
                     if (pl == null) { WriteJson(resp, new { channels = new object[0] }); return; }
-                    var simd = await ReadBodyDictAsync(req);
-                    string fhome = CloudAndIptvManager.Str(simd, "home");
-                    string faway = CloudAndIptvManager.Str(simd, "away");
-                    string fhomeFull = CloudAndIptvManager.Str(simd, "homeFull");
-                    string fawayFull = CloudAndIptvManager.Str(simd, "awayFull");
-                    string fsport = CloudAndIptvManager.Str(simd, "sport");
-                    string fcompetition = CloudAndIptvManager.Str(simd, "competition");
-                    string fverifiedProgram = CloudAndIptvManager.Str(simd, "verifiedProgram");
-                    bool fIsLive = simd != null && simd.TryGetValue("isLive", out object liveObj) && Convert.ToBoolean(liveObj);
-                    if (simd != null && simd.TryGetValue("eventChannels", out object eventChObj))
+                    var matchParams = await ReadBodyDictAsync(req);
+                    string fhome = CloudAndIptvManager.Str(matchParams, "home");
+                    string faway = CloudAndIptvManager.Str(matchParams, "away");
+                    string fhomeFull = CloudAndIptvManager.Str(matchParams, "homeFull");
+                    string fawayFull = CloudAndIptvManager.Str(matchParams, "awayFull");
+                    string fsport = CloudAndIptvManager.Str(matchParams, "sport");
+                    string fcompetition = CloudAndIptvManager.Str(matchParams, "competition");
+                    string fverifiedProgram = CloudAndIptvManager.Str(matchParams, "verifiedProgram");
+                    bool fIsLive = matchParams != null && matchParams.TryGetValue("isLive", out object liveObj) && Convert.ToBoolean(liveObj);
+                    if (matchParams != null && matchParams.TryGetValue("eventChannels", out object eventChObj))
                     {
                         var eventChEnum = eventChObj as System.Collections.IEnumerable;
                         if (eventChEnum != null && !(eventChObj is string))
@@ -744,9 +744,9 @@ namespace RendaTia
                             }
                         }
                     }
-                    var fbroadcasts = GetStringListFromPayload(simd, "broadcasts");
-                    var fknownChannels = GetStringListFromPayload(simd, "knownChannels");
-                    var fverified = GetStringListFromPayload(simd, "verifiedEpgIds");
+                    var fbroadcasts = GetStringListFromPayload(matchParams, "broadcasts");
+                    var fknownChannels = GetStringListFromPayload(matchParams, "knownChannels");
+                    var fverified = GetStringListFromPayload(matchParams, "verifiedEpgIds");
                     var fchans = _core.Sqlite.FindChannelsForSportMatch(pl, ov, fhome, faway, fsport, fcompetition, fbroadcasts, fknownChannels, 10, fhomeFull, fawayFull, fverified, fverifiedProgram, fIsLive);
                     WriteJson(resp, new { channels = fchans }); return;
 
